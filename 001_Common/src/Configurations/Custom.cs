@@ -1,0 +1,9 @@
+namespace Common.Configurations
+{
+    /// <summary>
+    /// Empty type with no members.
+    /// </summary>
+    public class Custom
+    {
+    }
+}
