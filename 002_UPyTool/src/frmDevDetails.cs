@@ -22,7 +22,7 @@ namespace UPyTool
         {
             // Grid columns bind by DataPropertyName, so the DataTable column names must match Ver,
             // SN, IP and the rest.
-            DataTable dataTable = frmMain.SearchedDevices.ToDataTable();
+            DataTable dataTable = publicFun.ToDataTable(frmMain.SearchedDevices);
             dgv_devices.DataSource = dataTable;
         }
 

@@ -375,6 +375,16 @@ namespace UPyTool
             });
         }
 
+        /// <summary>
+        /// Sets the status like the two-argument overload and puts the caret of txt_ParamsData at
+        /// caretIndex.
+        /// </summary>
+        private void OnStatus(string connectStatus, string operationStatus, int caretIndex)
+        {
+            OnStatus(connectStatus, operationStatus);
+            this.InvokeSafety(() => txt_ParamsData.Select(caretIndex, 0));
+        }
+
         public void OpenPort()
         {
             try

@@ -2,18 +2,15 @@ using Autofac;
 
 using Common.Abstracts;
 using Common.Communication.SP;
-using Common.Const;
 using Common.Models;
 using Common.Util;
 
-using CustomControl.Common;
 using CustomControl.Controls;
 
 using Microsoft.CSharp.RuntimeBinder;
 
 using UPyTool.Models.InlayerProtocol;
 using UPyTool.Orders;
-using UPyTool.Util;
 
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -47,7 +44,7 @@ namespace UPyTool
         {
             // The hex text must decode to a whole frame. This call runs before any check, so every
             // branch below relies on orderResult being parsed.
-            OrderResult orderResult = OrderResult.parseOrderResult(sRcv.Replace(" ", "").HexStringToByteArray());
+            OrderResult orderResult = OrderResult.parseOrderResult(publicFun.HexStringToByteArray(sRcv.Replace(" ", "")));
             if (orderResult.JsonData != null)
             {
                 // Any frame whose JSON mentions "log" is echoed to the log view first, whatever

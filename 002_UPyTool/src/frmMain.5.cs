@@ -5,8 +5,6 @@ using Common.Abstracts.Configurations;
 using Common.Communication.Net;
 using Common.Communication.SP;
 using Common.Events;
-using Common.ResponseBody;
-using Common.Serialization;
 using Common.Util;
 using CustomControl.Controls;
 using HslCommunication.Serial;
@@ -390,29 +388,29 @@ namespace UPyTool
                 this.rchtxt_DebugInfo.ScrollToCaret();
                 switch (args.Type)
                 {
-                    case LogType.Critical:
+                    case LogType.Red:
                         clr = Color.FromArgb(255, 95, 95);
-                        // Every type except Tracing counts as received bytes. Tracing counts as
+                        // Every type except TX counts as received bytes. TX counts as
                         // sent bytes and is the only type that ends with its own newline.
                         receivedBytes += args.Length;
                         log.Append(args.Message);
                         break;
-                    case LogType.Error:
+                    case LogType.Yellow:
                         clr = Color.FromArgb(255, 255, 55);
                         receivedBytes += args.Length;
                         log.Append(args.Message);
                         break;
-                    case LogType.Warning:
+                    case LogType.Purple:
                         clr = Color.FromArgb(255, 54, 182);
                         receivedBytes += args.Length;
                         log.Append(args.Message);
                         break;
-                    case LogType.Info:
+                    case LogType.DarkGreen:
                         clr = Color.FromArgb(55, 255, 220);
                         receivedBytes += args.Length;
                         log.Append(args.Message);
                         break;
-                    case LogType.Tracing:
+                    case LogType.TX:
                         sentBytes += args.Length;
                         clr = Color.Snow;
                         log.AppendLine(args.Message);

@@ -6,8 +6,6 @@ using Common.Communication.Net;
 using Common.Communication.SP;
 using Common.Util;
 using CustomControl.Controls;
-using CustomControl.Extensions;
-using CustomControl.Models;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Prism.Events;

@@ -25,7 +25,7 @@ namespace Common.Abstracts
         /// <summary>
         /// 消息构造完成后，呼叫此api进行消息发送以及同步等待回包
         /// </summary>
-        Task<byte[]> SendWaitRecv(byte[] buf, System.TimeSpan timeout, uint repeatTimes);
+        Task<byte[]> SendWaitRecv(byte[] buf, System.TimeSpan timeout, uint retryCount);
 
         /// <summary>
         /// Fire-and-forget; no reply is awaited.

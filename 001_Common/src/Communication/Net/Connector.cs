@@ -65,7 +65,7 @@ namespace Common.Communication.Net
                     var len = this.socket.ReceiveFrom(recvBuf, ref ipep);
                     try
                     {
-                        this.logger.Information("RX:" + recvBuf.AsSpan().Slice(0, len).ToArray().byteToHexStr());
+                        this.logger.Information("RX:" + publicFun.byteToHexStr(recvBuf.AsSpan().Slice(0, len).ToArray()));
                         // The slice is copied to a fresh array because the rented buffer goes back
                         // to the pool in finally; handlers must not see pooled memory.
                         OnReceived?.Invoke(this, new UdpRecvEventArgs(ipep, recvBuf.AsSpan().Slice(0, len).ToArray()));
@@ -103,7 +103,7 @@ namespace Common.Communication.Net
 
             // The whole array is logged, not just the sent range, so the log can show more bytes
             // than went out.
-            this.logger.Information("TX:" + send.byteToHexStr());
+            this.logger.Information("TX:" + publicFun.byteToHexStr(send));
         }
 
         //发送数据
@@ -112,7 +112,7 @@ namespace Common.Communication.Net
 
             socket.SendTo(send, 0, send.Length, SocketFlags.None, new IPEndPoint(ip, remoteport));
 
-            this.logger.Information("TX:" + send.byteToHexStr());
+            this.logger.Information("TX:" + publicFun.byteToHexStr(send));
         }
 
 
