@@ -59,6 +59,20 @@ namespace Common.Communication.Net
             return func1;
         }
 
+        private static bool IsPreferred(UnicastIPAddressInformation addressInfo)
+        {
+            try
+            {
+                return addressInfo.DuplicateAddressDetectionState == DuplicateAddressDetectionState.Preferred;
+            }
+            catch (NotImplementedException)
+            {
+                // Mono gap: Mono on Linux cannot give DuplicateAddressDetectionState and throws;
+                // such an address counts as usable.
+                return true;
+            }
+        }
+
         private static IEnumerable<(NetworkInterface adapter, UnicastIPAddressInformation address)> BroadcastAllNetwork()
         {
 
@@ -71,7 +85,7 @@ namespace Common.Communication.Net
                 {
                     // Only preferred IPv4 addresses are used, which leaves out addresses still
                     // being checked or marked duplicate.
-                    if (AddressInfo.Address.AddressFamily == AddressFamily.InterNetwork && AddressInfo.DuplicateAddressDetectionState == DuplicateAddressDetectionState.Preferred)
+                    if (AddressInfo.Address.AddressFamily == AddressFamily.InterNetwork && IsPreferred(AddressInfo))
                     {
                         yield return (adapter, AddressInfo);
                     }

@@ -1,0 +1,3 @@
+def blink(pin, times):
+    for _ in range(times):
+        print("blink", pin)

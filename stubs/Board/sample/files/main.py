@@ -1,0 +1,5 @@
+import lib.util as util
+
+print("hello from the board")
+util.blink(2, 3)
+print("error: sensor not found")
