@@ -10,6 +10,7 @@ runner="$HOME/.nuget/packages/xunit.runner.console/2.9.3/tools/net472/xunit.cons
 cd tests/bin/Debug/net48
 unshare --net bash -c "ip link set lo up && MONO_IOMAP=all xvfb-run -a -s '-screen 0 1024x768x24' env LD_PRELOAD='$lib' mono --debug '$runner' Tests.dll -parallel none $*" 2>&1 | tee /tmp/upytool-tests.log
 status=${PIPESTATUS[0]}
+rm -rf "$HOME/upytool-test"
 summary=$(grep -o 'Total: [0-9]*, Errors: [0-9]*, Failed: [0-9]*' /tmp/upytool-tests.log | tail -1)
 total=$(echo "$summary" | sed 's/Total: \([0-9]*\).*/\1/'); errors=$(echo "$summary" | sed 's/.*Errors: \([0-9]*\).*/\1/'); failed=$(echo "$summary" | sed 's/.*Failed: \([0-9]*\)/\1/')
 [ -n "$summary" ] || { echo "0 passed, 1 failed"; exit 1; }

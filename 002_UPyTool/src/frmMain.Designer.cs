@@ -469,7 +469,7 @@ namespace UPyTool
             this.toolStripBtn_ParamDowload.Size = new System.Drawing.Size(87, 27);
             this.toolStripBtn_ParamDowload.Tag = "3";
             this.toolStripBtn_ParamDowload.Text = "下载到设备";
-            this.toolStripBtn_ParamDowload.Click += new System.EventHandler(toolStripBtn_ParamDowload_Click);
+            this.toolStripBtn_ParamDowload.Click += new System.EventHandler(toolStripBtn_DownloadToDev_Click);
             this.toolStripSeparator6.Name = "toolStripSeparator6";
             this.toolStripSeparator6.Size = new System.Drawing.Size(6, 30);
             this.toolStrip_ParamRestart.Image = UPyTool.Properties.Resources.bitbug_favicon;

@@ -48,6 +48,10 @@ namespace Board
 
         public void Handle(byte[] frame)
         {
+            // A file named "mute" in the storage folder makes the board stop answering, as a hung
+            // board does: frames are dropped while it exists.
+            if (File.Exists(Path.Combine(storage, "mute")))
+                return;
             var result = OrderResult.parseOrderResult(frame);
             switch (result.Cmd)
             {
@@ -174,6 +178,7 @@ namespace Board
                     };
                 case "cmd":
                     var command = Encoding.UTF8.GetString(data).TrimEnd('\r', '\n');
+                    Console.WriteLine($"[{name}] command {command}");
                     return () =>
                     {
                         SendLog("\x1b[36m" + command + "\x1b[0m");

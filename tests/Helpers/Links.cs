@@ -1,4 +1,6 @@
+using System.Collections.Generic;
 using System.Windows.Forms;
+using UPyTool.Orders;
 using UPyTool;
 using Xunit;
 
@@ -21,6 +23,32 @@ namespace Tests.Helpers
             Assert.True(Ui.WaitFor(() => Ui.Field<Button>(form, "btnListen").Text == "断开"));
         }
 
+        public static frmMain Connect(string link)
+        {
+            var form = Ui.NewMainForm();
+            if (link == "udp")
+                ConnectUdp(form);
+            else
+                OpenSerial(form);
+            return form;
+        }
+
+        /// <summary>Reads the board's parameters into the tree with the window's own button.</summary>
+        public static TreeView ReadParams(frmMain form)
+        {
+            var tree = Ui.Field<TreeView>(form, "treeView_Params");
+            Ui.Click(Ui.Field<ToolStripButton>(form, "toolStripBtn_ParamDevData"));
+            Assert.True(Ui.WaitFor(() => tree.Nodes.Count == 2 && Status(form) == "获取设备参数完成"));
+            Assert.True(Ui.WaitFor(() => Idle(form)));
+            return tree;
+        }
+
+        /// <summary>No network exchange running and no serial order queued.</summary>
+        public static bool Idle(frmMain form) =>
+            !Ui.Field<bool>(form, "NetCommFlag") && Ui.Field<List<orderObject>>(form, "lisSendOrder").Count == 0;
+
+        public static string Status(frmMain form) => Ui.Field<ToolStripStatusLabel>(form, "lbl_statusOperation").Text;
+
         /// <summary>Closes whichever link is open, then the window.</summary>
         public static void CloseAll(frmMain form)
         {
@@ -30,7 +58,7 @@ namespace Tests.Helpers
                 if (Ui.Run(() => button.Text) == open)
                 {
                     Ui.Click(button);
-                    Ui.WaitFor(() => button.Text != open, 3000);
+                    Ui.WaitConfirming(() => button.Text != open, 3000);
                 }
             }
             Ui.Close(form);

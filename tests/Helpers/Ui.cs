@@ -51,8 +51,16 @@ namespace Tests.Helpers
             });
         }
 
-        public static T Field<T>(object owner, string name) =>
-            (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static).GetValue(owner);
+        public static T Field<T>(object owner, string name)
+        {
+            for (var type = owner.GetType(); type != null; type = type.BaseType)
+            {
+                var field = type.GetField(name, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static);
+                if (field != null)
+                    return (T)field.GetValue(owner);
+            }
+            throw new MissingFieldException(owner.GetType().Name, name);
+        }
 
         /// <summary>
         /// Clicks as a user would, first bringing forward the tab pages that hold the control; the
@@ -86,15 +94,26 @@ namespace Tests.Helpers
             });
         }
 
-        /// <summary>Picks path in Mono's folder dialog and presses OK.</summary>
+        /// <summary>
+        /// A new folder under the home folder, which Mono's folder dialog reaches from its roots.
+        /// </summary>
+        public static string NewFolder()
+        {
+            var folder = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "upytool-test", Guid.NewGuid().ToString("N"));
+            System.IO.Directory.CreateDirectory(folder);
+            return folder;
+        }
+
+        /// <summary>Picks path in the tree of Mono's folder dialog and presses OK.</summary>
         public static void ChooseFolder(string path)
         {
-            var dialog = WaitForForm(f => Find(f, c => c.GetType().Name == "FolderBrowserTreeView") != null);
+            var form = WaitForForm(f => f.GetType().Name == "DialogForm" && f.Text == "Browse For Folder");
             Run(() =>
             {
-                var tree = Find(dialog, c => c.GetType().Name == "FolderBrowserTreeView");
+                var dialog = Field<object>(form, "owner");
+                var tree = Field<TreeView>(dialog, "folderBrowserTreeView");
                 tree.GetType().GetProperty("SelectedPath").SetValue(tree, path);
-                ((Button)Find(dialog, c => c is Button && c.Text == "OK")).PerformClick();
+                Field<Button>(dialog, "okButton").PerformClick();
             });
         }
 
@@ -134,13 +153,19 @@ namespace Tests.Helpers
         public static void Close(Form form)
         {
             marshal.BeginInvoke((Action)form.Close);
-            WaitFor(() =>
+            WaitConfirming(() => form.IsDisposed || !form.Visible);
+        }
+
+        /// <summary>Waits for condition, answering OK to any message box meanwhile.</summary>
+        public static bool WaitConfirming(Func<bool> condition, int milliseconds = 10000)
+        {
+            return WaitFor(() =>
             {
                 var box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "MessageBoxForm");
                 if (box != null)
                     box.DialogResult = DialogResult.OK;
-                return form.IsDisposed || !form.Visible;
-            });
+                return condition();
+            }, milliseconds);
         }
 
         /// <summary>Polls condition on the UI thread until it holds or the time runs out.</summary>

@@ -106,6 +106,7 @@ namespace Common.Communication.Net
 
         public void SendCmd(byte[] buf)
         {
+            Connector.sendcmd(buf);
         }
     }
 }
