@@ -53,9 +53,16 @@ namespace CustomControl.Controls
 
         private Color normalFore;
 
+        /// <summary>The background is the fill colour; a BackColor set from outside is not used.</summary>
+        public override Color BackColor
+        {
+            get => base.BackColor;
+            set { }
+        }
+
         private void ApplyColors(Color fill, Color rect, Color fore)
         {
-            BackColor = fill;
+            base.BackColor = fill;
             FlatAppearance.BorderColor = rect;
             FlatAppearance.MouseOverBackColor = FillHoverColor;
             FlatAppearance.MouseDownBackColor = FillPressColor;
