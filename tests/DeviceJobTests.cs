@@ -25,18 +25,7 @@ namespace Tests
 
         public static TheoryData<string> LinkKinds => new TheoryData<string> { "udp", "serial" };
 
-        private static void Run(string link, Action<frmMain> job)
-        {
-            var form = Links.Connect(link);
-            try
-            {
-                job(form);
-            }
-            finally
-            {
-                Links.CloseAll(form);
-            }
-        }
+        private static void Run(string link, Action<frmMain> job) => Links.Run(Links.Connect(link), job);
 
         [Theory]
         [MemberData(nameof(LinkKinds))]
@@ -132,9 +121,9 @@ namespace Tests
             var log = StartDebug(form);
             Ui.Run(() =>
             {
-                Assert.Equal(Color.FromArgb(255, 54, 182), ColourOf(log, "debug start main.py"));
-                Assert.Equal(Color.FromArgb(55, 255, 220), ColourOf(log, "hello from the board"));
-                Assert.Equal(Color.FromArgb(255, 95, 95), ColourOf(log, "error: sensor not found"));
+                Assert.Equal(Color.FromArgb(255, 54, 182), Ui.ColourOf(log, "debug start main.py"));
+                Assert.Equal(Color.FromArgb(55, 255, 220), Ui.ColourOf(log, "hello from the board"));
+                Assert.Equal(Color.FromArgb(255, 95, 95), Ui.ColourOf(log, "error: sensor not found"));
             });
         });
 
@@ -210,13 +199,10 @@ namespace Tests
         {
             Ui.Run(() =>
             {
-                foreach (var node in All(Ui.Field<TreeView>(form, "treeView_PyFlie").Nodes).Where(n => names.Contains(n.Text)))
+                foreach (var node in Ui.All(Ui.Field<TreeView>(form, "treeView_PyFlie").Nodes).Where(n => names.Contains(n.Text)))
                     node.Checked = true;
             });
         }
-
-        private static IEnumerable<TreeNode> All(TreeNodeCollection nodes) =>
-            nodes.Cast<TreeNode>().SelectMany(n => new[] { n }.Concat(All(n.Nodes)));
 
         /// <summary>Starts debugging main.py, which the board holds at its root, and waits for its last line.</summary>
         private static RichTextBox StartDebug(frmMain form)
@@ -229,12 +215,6 @@ namespace Tests
             var log = Ui.Field<RichTextBox>(form, "rchtxt_DebugInfo");
             Assert.True(Ui.WaitFor(() => log.Text.Contains("error: sensor not found") && Ui.Field<bool>(form, "debugFlag")));
             return log;
-        }
-
-        private static Color ColourOf(RichTextBox box, string text)
-        {
-            box.Select(box.Text.IndexOf(text), text.Length);
-            return box.SelectionColor;
         }
 
         private static bool SameFile(string expected, string actual) =>

@@ -16,18 +16,7 @@ namespace Tests
     /// <summary>The jobs that need no board, from the window's own controls.</summary>
     public class LocalJobTests
     {
-        private static void Run(Action<frmMain> job)
-        {
-            var form = Ui.NewMainForm();
-            try
-            {
-                job(form);
-            }
-            finally
-            {
-                Links.CloseAll(form);
-            }
-        }
+        private static void Run(Action<frmMain> job) => Links.Run(Ui.NewMainForm(), job);
 
         /// <summary>A parameter folder with the sample board's cfg.json and its _format file.</summary>
         private static string ParamFolder()
@@ -49,10 +38,7 @@ namespace Tests
         }
 
         private static TreeNode Node(TreeView tree, string text) =>
-            All(tree.Nodes).First(n => n.Text == text);
-
-        private static System.Collections.Generic.IEnumerable<TreeNode> All(TreeNodeCollection nodes) =>
-            nodes.Cast<TreeNode>().SelectMany(n => new[] { n }.Concat(All(n.Nodes)));
+            Ui.All(tree.Nodes).First(n => n.Text == text);
 
         [Fact]
         public void OpeningAParameterFolderMakesEachJsonFileATopNodeAndKeepsFormatFilesAside() => Run(form =>
@@ -154,12 +140,12 @@ namespace Tests
             Ui.Click(Ui.Field<ToolStripButton>(form, "toolStripBtn_DebugOpen"));
             Ui.ChooseFolder(folder);
             Assert.True(Ui.WaitFor(() => tree.Nodes.Count == 1));
-            Assert.Equal(new[] { "全选", "lib", "drivers", "led.py", "util.py", "main.py" }, Ui.Run(() => All(tree.Nodes).Select(n => n.Text).ToArray()));
+            Assert.Equal(new[] { "全选", "lib", "drivers", "led.py", "util.py", "main.py" }, Ui.Run(() => Ui.All(tree.Nodes).Select(n => n.Text).ToArray()));
 
             Ui.Click(Ui.Field<ToolStripButton>(form, "toolStrip_OpenFlie"));
             Ui.ChooseFile(Path.Combine(folder, "lib", "util.py"));
             Assert.True(Ui.WaitFor(() => tree.Nodes.Count == 1 && tree.Nodes[0].Nodes.Count == 1));
-            Assert.Equal(new[] { "全选", "util.py" }, Ui.Run(() => All(tree.Nodes).Select(n => n.Text).ToArray()));
+            Assert.Equal(new[] { "全选", "util.py" }, Ui.Run(() => Ui.All(tree.Nodes).Select(n => n.Text).ToArray()));
             Assert.Equal(Path.Combine(folder, "lib"), Ui.Field<string>(form, "pyFilePath"));
         });
 
@@ -209,11 +195,11 @@ namespace Tests
                     .Invoke(form, new object[] { "\x1b[31mfailed\x1b[0m\x1b[33mwarned\x1b[0m\x1b[35mnoted\x1b[0m\x1b[36mran\x1b[0m", 0 });
                 typeof(frmMain).GetMethod("RecordLog", BindingFlags.NonPublic | BindingFlags.Instance)
                     .Invoke(form, new object[] { "plain text", 10 });
-                Assert.Equal(Color.FromArgb(255, 95, 95), ColourOf(box, "failed"));
-                Assert.Equal(Color.FromArgb(255, 255, 55), ColourOf(box, "warned"));
-                Assert.Equal(Color.FromArgb(255, 54, 182), ColourOf(box, "noted"));
-                Assert.Equal(Color.FromArgb(55, 255, 220), ColourOf(box, "ran"));
-                Assert.Equal(Color.Snow, ColourOf(box, "plain text"));
+                Assert.Equal(Color.FromArgb(255, 95, 95), Ui.ColourOf(box, "failed"));
+                Assert.Equal(Color.FromArgb(255, 255, 55), Ui.ColourOf(box, "warned"));
+                Assert.Equal(Color.FromArgb(255, 54, 182), Ui.ColourOf(box, "noted"));
+                Assert.Equal(Color.FromArgb(55, 255, 220), Ui.ColourOf(box, "ran"));
+                Assert.Equal(Color.Snow, Ui.ColourOf(box, "plain text"));
 
                 box.Select(box.TextLength, 0);
                 typeof(Control).GetMethod("OnKeyDown", BindingFlags.NonPublic | BindingFlags.Instance)
@@ -224,12 +210,6 @@ namespace Tests
                 Assert.Equal("", box.Text);
             });
         });
-
-        private static Color ColourOf(RichTextBox box, string text)
-        {
-            box.Select(box.Text.IndexOf(text), text.Length);
-            return box.SelectionColor;
-        }
 
         [Fact]
         public void ClosingWhileTheLinkIsBusyAsksAndCancelKeepsTheWindow()

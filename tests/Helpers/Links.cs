@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
 using UPyTool.Orders;
@@ -48,6 +49,19 @@ namespace Tests.Helpers
             !Ui.Field<bool>(form, "NetCommFlag") && Ui.Field<List<orderObject>>(form, "lisSendOrder").Count == 0;
 
         public static string Status(frmMain form) => Ui.Field<ToolStripStatusLabel>(form, "lbl_statusOperation").Text;
+
+        /// <summary>Runs a job on the window, then closes its link and the window.</summary>
+        public static void Run(frmMain form, Action<frmMain> job)
+        {
+            try
+            {
+                job(form);
+            }
+            finally
+            {
+                CloseAll(form);
+            }
+        }
 
         /// <summary>Closes whichever link is open, then the window.</summary>
         public static void CloseAll(frmMain form)

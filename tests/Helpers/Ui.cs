@@ -1,5 +1,7 @@
 using Common.DependencyInjection;
 using System;
+using System.Collections.Generic;
+using System.Drawing;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
@@ -166,6 +168,17 @@ namespace Tests.Helpers
                     box.DialogResult = DialogResult.OK;
                 return condition();
             }, milliseconds);
+        }
+
+        /// <summary>Every node of a tree, depth first.</summary>
+        public static IEnumerable<TreeNode> All(TreeNodeCollection nodes) =>
+            nodes.Cast<TreeNode>().SelectMany(n => new[] { n }.Concat(All(n.Nodes)));
+
+        /// <summary>The colour that text shows in the box.</summary>
+        public static Color ColourOf(RichTextBox box, string text)
+        {
+            box.Select(box.Text.IndexOf(text), text.Length);
+            return box.SelectionColor;
         }
 
         /// <summary>Polls condition on the UI thread until it holds or the time runs out.</summary>
