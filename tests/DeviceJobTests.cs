@@ -97,7 +97,9 @@ namespace Tests
                 Assert.Equal("请选择需要下载的文件", Ui.AnswerMessage());
             }
             Check(form, "main.py", "big.py");
-            Ui.Run(() => Ui.Field<ToolStripTextBox>(form, "tstb_BoardPath").Text = $"/{link}/");
+            var boardPath = Ui.Field<ToolStripTextBox>(form, "tstb_BoardPath");
+            Assert.Equal(200, Ui.Run(() => boardPath.Control.Width));
+            Ui.Run(() => boardPath.Text = $"/{link}/");
             Ui.Click(Ui.Field<ToolStripButton>(form, "toolStripBtn_DebugDownload"));
             Assert.True(Ui.WaitFor(() => SameFile(Path.Combine(project, "lib", "big.py"), board.File("files", link, "big.py"))));
             Assert.True(SameFile(Path.Combine(project, "main.py"), board.File("files", link, "main.py")));
