@@ -98,8 +98,9 @@ namespace Tests
             }
             Check(form, "main.py", "big.py");
             var boardPath = Ui.Field<ToolStripTextBox>(form, "tstb_BoardPath");
-            Assert.Equal(200, Ui.Run(() => boardPath.Control.Width));
             Ui.Run(() => boardPath.Text = $"/{link}/");
+            Ui.Run(() => form.Width += 80);
+            Assert.Equal(200, Ui.Run(() => boardPath.Control.Width));
             Ui.Click(Ui.Field<ToolStripButton>(form, "toolStripBtn_DebugDownload"));
             Assert.True(Ui.WaitFor(() => SameFile(Path.Combine(project, "lib", "big.py"), board.File("files", link, "big.py"))));
             Assert.True(SameFile(Path.Combine(project, "main.py"), board.File("files", link, "main.py")));

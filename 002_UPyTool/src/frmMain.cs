@@ -217,9 +217,10 @@ namespace UPyTool
                 cmb_LocalIP.SelectedIndex = 0;
             }
             initParamLabel();
-            // Mono lays out this AutoSize=false ToolStripTextBox 0 wide, so its hosted box takes no
-            // click or typing; sizing the hosted box itself mends it (on Windows it already has this size).
-            tstb_BoardPath.Control.Size = tstb_BoardPath.Size;
+            // Mono lays out this AutoSize=false ToolStripTextBox 0 wide, and after each resize as wide as its
+            // text, so its hosted box takes no click or typing; a minimum of the designed size keeps it usable
+            // (on Windows it already has this size).
+            tstb_BoardPath.Control.MinimumSize = tstb_BoardPath.Size;
         }
         #endregion
 
