@@ -13,37 +13,29 @@ namespace Tests
     public class LinkTests
     {
         [Fact]
-        public void SerialPortOpensWithChosenSettingsClosesAndIsRefusedWhileNetworkIsOpen()
+        public void SerialPortOpensWithChosenSettingsClosesAndIsRefusedWhileNetworkIsOpen() => Links.Run(Ui.NewMainForm(), form =>
         {
-            var form = Ui.NewMainForm();
-            try
+            Ui.Run(() =>
             {
-                Ui.Run(() =>
-                {
-                    Ui.Field<ComboBox>(form, "cmb_BaudRate").SelectedItem = "115200";
-                    Ui.Field<ComboBox>(form, "cmb_Parity").SelectedIndex = (int)Parity.Even;
-                    Ui.Field<ComboBox>(form, "cmb_data").SelectedItem = "7";
-                    Ui.Field<ComboBox>(form, "cmb_Stop").SelectedIndex = 1;
-                });
-                Links.OpenSerial(form);
-                var port = Ui.Field<SerialPort>(CommandSender.Instance, "sp");
-                Assert.Equal((BoardFixture.SerialPort, 115200, Parity.Even, 7, StopBits.Two, true),
-                    (port.PortName, port.BaudRate, port.Parity, port.DataBits, port.StopBits, port.IsOpen));
+                Ui.Field<ComboBox>(form, "cmb_BaudRate").SelectedItem = "115200";
+                Ui.Field<ComboBox>(form, "cmb_Parity").SelectedIndex = (int)Parity.Even;
+                Ui.Field<ComboBox>(form, "cmb_data").SelectedItem = "7";
+                Ui.Field<ComboBox>(form, "cmb_Stop").SelectedIndex = 1;
+            });
+            Links.OpenSerial(form);
+            var port = Ui.Field<SerialPort>(CommandSender.Instance, "sp");
+            Assert.Equal((BoardFixture.SerialPort, 115200, Parity.Even, 7, StopBits.Two, true),
+                (port.PortName, port.BaudRate, port.Parity, port.DataBits, port.StopBits, port.IsOpen));
 
-                Ui.Click(Ui.Field<Button>(form, "btn_OpenSP"));
-                Assert.True(Ui.WaitFor(() => Ui.Field<Button>(form, "btn_OpenSP").Text == "打开"));
-                Assert.False(port.IsOpen);
+            Ui.Click(Ui.Field<Button>(form, "btn_OpenSP"));
+            Assert.True(Ui.WaitFor(() => Ui.Field<Button>(form, "btn_OpenSP").Text == "打开"));
+            Assert.False(port.IsOpen);
 
-                Links.ConnectUdp(form);
-                Ui.Click(Ui.Field<Button>(form, "btn_OpenSP"));
-                Assert.Equal("网口已打开，无法使用串口！", Ui.AnswerMessage());
-                Assert.Equal("打开", Ui.Run(() => Ui.Field<Button>(form, "btn_OpenSP").Text));
-            }
-            finally
-            {
-                Links.CloseAll(form);
-            }
-        }
+            Links.ConnectUdp(form);
+            Ui.Click(Ui.Field<Button>(form, "btn_OpenSP"));
+            Assert.Equal("网口已打开，无法使用串口！", Ui.AnswerMessage());
+            Assert.Equal("打开", Ui.Run(() => Ui.Field<Button>(form, "btn_OpenSP").Text));
+        });
 
         [Fact]
         public void NetworkLinkConnectsDisconnectsAndIsRefusedWhileSerialIsOpenOrPortIsOutOfRange()
@@ -74,38 +66,30 @@ namespace Tests
         }
 
         [Fact]
-        public void SearchFillsTheDeviceBoxAndTheDetailsWindowListsTheBoard()
+        public void SearchFillsTheDeviceBoxAndTheDetailsWindowListsTheBoard() => Links.Run(Ui.NewMainForm(), form =>
         {
-            var form = Ui.NewMainForm();
-            try
-            {
-                Ui.Click(Ui.Field<Button>(form, "btnDevDetail"));
-                Assert.Equal("请先进行设备搜索!", Ui.AnswerMessage());
+            Ui.Click(Ui.Field<Button>(form, "btnDevDetail"));
+            Assert.Equal("请先进行设备搜索!", Ui.AnswerMessage());
 
-                // The search listens for 500 ms; on a cold Mono that can pass before the reply,
-                // and a user then searches again.
-                var devices = Ui.Field<ComboBox>(form, "txtDeviceIP");
-                for (int attempt = 0; attempt < 3 && Ui.Run(() => devices.Items.Count) == 0; attempt++)
-                {
-                    Ui.Click(Ui.Field<Button>(form, "btnSearch"));
-                    Ui.WaitFor(() => devices.Items.Count > 0, 3000);
-                }
-                Assert.Equal("127.0.0.1,02:00:00:00:15:66,UPyBoard", Ui.Run(() => devices.Text));
-
-                Ui.Click(Ui.Field<Button>(form, "btnDevDetail"));
-                Form details = null;
-                Assert.True(Ui.WaitFor(() => (details = Application.OpenForms.OfType<frmDevDetails>().FirstOrDefault()) != null));
-                Ui.Run(() =>
-                {
-                    var grid = Ui.Field<DataGridView>(details, "dgv_devices");
-                    Assert.Equal("UPY20260001", grid.Rows[0].Cells["SN"].Value);
-                    details.Close();
-                });
-            }
-            finally
+            // The search listens for 500 ms; on a cold Mono that can pass before the reply,
+            // and a user then searches again.
+            var devices = Ui.Field<ComboBox>(form, "txtDeviceIP");
+            for (int attempt = 0; attempt < 3 && Ui.Run(() => devices.Items.Count) == 0; attempt++)
             {
-                Links.CloseAll(form);
+                Ui.Click(Ui.Field<Button>(form, "btnSearch"));
+                Ui.WaitFor(() => devices.Items.Count > 0, 3000);
             }
-        }
+            Assert.Equal("127.0.0.1,02:00:00:00:15:66,UPyBoard", Ui.Run(() => devices.Text));
+
+            Ui.Click(Ui.Field<Button>(form, "btnDevDetail"));
+            Form details = null;
+            Assert.True(Ui.WaitFor(() => (details = Application.OpenForms.OfType<frmDevDetails>().FirstOrDefault()) != null));
+            Ui.Run(() =>
+            {
+                var grid = Ui.Field<DataGridView>(details, "dgv_devices");
+                Assert.Equal("UPY20260001", grid.Rows[0].Cells["SN"].Value);
+                details.Close();
+            });
+        });
     }
 }
