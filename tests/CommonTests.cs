@@ -1,13 +1,22 @@
+using Common.Abstracts;
 using Common.Abstracts.Configurations;
 using Common.Abstracts.Location;
+using Common.Communication.SP;
 using Common.Configurations;
 using Common.Util;
 using Newtonsoft.Json.Linq;
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Globalization;
 using System.IO;
+using System.IO.Ports;
+using System.Linq;
+using System.Text;
+using System.Threading;
 using Tests.Helpers;
+using UPyTool.Orders;
 using Xunit;
 
 namespace Tests
@@ -39,8 +48,16 @@ namespace Tests
             Assert.Equal("new", config.GetJsonFileConfigAsync<Option>(created).Name);
             Assert.True(File.Exists(Path.Combine(ConfigHelper.CONFIG_DIR, created + ".json")));
 
-            Assert.Null(AddAndGet(config, "absent-" + Guid.NewGuid().ToString("N"), optional: false));
-            Assert.Throws<FileNotFoundException>(() => AddAndGet(config, "absent-" + Guid.NewGuid().ToString("N"), optional: true));
+            Assert.Null(AddAndGet(config, "absent-" + Guid.NewGuid().ToString("N"), optional: true));
+            Assert.Throws<FileNotFoundException>(() => AddAndGet(config, "absent-" + Guid.NewGuid().ToString("N"), optional: false));
+
+            var gb2312 = Encoding.GetEncoding("GB2312");
+            var coded = "coded-" + Guid.NewGuid().ToString("N");
+            File.WriteAllText(Path.Combine(ConfigHelper.CONFIG_DIR, coded + ".json"), "{\"Name\":\"板子\"}", gb2312);
+            config.AddJsonFileConfig<Option>(coded, coded + ".json", encoding: gb2312);
+            Assert.Equal("板子", config.GetJsonFileConfigAsync<Option>(coded).Name);
+            config.SaveJsonFileConfigAsync<Option>(coded, o => o.Count = 3, null, null);
+            Assert.Equal("板子", (string)JObject.Parse(File.ReadAllText(Path.Combine(ConfigHelper.CONFIG_DIR, coded + ".json"), gb2312))["Name"]);
             Assert.Throws<KeyNotFoundException>(() => config.GetJsonFileConfigAsync<Option>("never-added"));
             Assert.Throws<ArgumentException>(() => config.AddJsonFileConfig<Option>("", "x.json"));
             Assert.Throws<ArgumentNullException>(() => config.SaveJsonFileConfigAsync<Option>("unsaved-" + Guid.NewGuid().ToString("N"), o => { }, null, null));
@@ -62,6 +79,10 @@ namespace Tests
                 new ConfigHelper().SaveDevTypeConfigAsync("UPY-DEMO");
                 var saved = new ConfigHelper().GetConfigCoreAsync();
                 Assert.Equal(("UPY-DEMO", "UPyTool", "48899"), (saved.DevType, saved.CustomTitle, saved.DevPorts));
+
+                File.WriteAllText(path, "");
+                new ConfigHelper().SaveDevTypeConfigAsync("UPY-FIRST-RUN");
+                Assert.Equal("UPY-FIRST-RUN", new ConfigHelper().GetConfigCoreAsync().DevType);
             }
             finally
             {
@@ -124,6 +145,57 @@ namespace Tests
                 Directory.Delete("Languages", true);
                 File.WriteAllText(configPath, original);
             }
+        }
+
+        /// <summary>
+        /// Frames reach the handler whole from a serial byte stream, cut only at headers on byte
+        /// boundaries: "1Ω" holds the header 31CE on one, "ӌs" holds 38C7 across two bytes.
+        /// </summary>
+        [Fact]
+        public void SerialBytesAreCutIntoWholeFramesAtTheNearestRealHeader()
+        {
+            const string near = "/tmp/upytool-frames", far = "/tmp/upytool-frames-peer";
+            File.Delete(near);
+            File.Delete(far);
+            var socat = Process.Start(new ProcessStartInfo("socat", $"pty,raw,echo=0,link={near} pty,raw,echo=0,link={far}") { UseShellExecute = false });
+            try
+            {
+                for (int i = 0; i < 50 && !(File.Exists(near) && File.Exists(far)); i++)
+                    Thread.Sleep(100);
+                var sender = new CommandSender(near, 115200, Parity.None, 8, StopBits.One, Ui.Host.Resolve<ISimpleLogger>());
+                var frames = new BlockingCollection<string>();
+                sender.ReceiveHandel += frames.Add;
+                sender.Open();
+                var log = BuildOrders.ToBuildSingleData(Encoding.UTF8.GetBytes("{\"fun\":\"log\",\"len\":14}\0阻值1Ω ӌs"));
+                var ack = BuildOrders.ToBuildDatasStartAck(3);
+                using (var peer = new FileStream(far, FileMode.Open, FileAccess.Write, FileShare.ReadWrite, 1))
+                {
+                    peer.Write(log.Concat(ack).ToArray(), 0, log.Length + ack.Length);
+                    var received = new[] { Take(frames), Take(frames) };
+                    Assert.Equal(new[] { log, ack }.Select(publicFun.byteToHexStr).OrderBy(f => f), received.OrderBy(f => f));
+
+                    peer.Write(log, 0, 40);
+                    Thread.Sleep(300);
+                    peer.Write(log, 40, log.Length - 40);
+                    peer.Flush();
+                    Assert.Equal(publicFun.byteToHexStr(log), Take(frames));
+                }
+                sender.Close();
+            }
+            finally
+            {
+                socat.Kill();
+            }
+        }
+
+        private static string Take(BlockingCollection<string> frames) =>
+            frames.TryTake(out var frame, 5000) ? frame : null;
+
+        [Fact]
+        public void PercentHexTextDecodesBackToEveryByte()
+        {
+            Assert.Equal("A\n板", publicFun.HexStringToString(publicFun.StringToHexString("A\n板"), Encoding.UTF8));
+            Assert.Equal("", publicFun.HexStringToString("", Encoding.UTF8));
         }
 
         [Fact]

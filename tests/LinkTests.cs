@@ -1,7 +1,12 @@
 using Common.Abstracts.Configurations;
 using Common.Communication.SP;
+using System;
 using System.IO.Ports;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Tests.Helpers;
 using UPyTool;
@@ -72,12 +77,31 @@ namespace Tests
             Assert.Equal("请先进行设备搜索!", Ui.AnswerMessage());
 
             // The search listens for 500 ms; on a cold Mono that can pass before the reply,
-            // and a user then searches again.
+            // and a user then searches again. Another host answers every search with text that
+            // is no device's reply.
             var devices = Ui.Field<ComboBox>(form, "txtDeviceIP");
-            for (int attempt = 0; attempt < 3 && Ui.Run(() => devices.Items.Count) == 0; attempt++)
+            using (var otherHost = new UdpClient())
             {
-                Ui.Click(Ui.Field<Button>(form, "btnSearch"));
-                Ui.WaitFor(() => devices.Items.Count > 0, 3000);
+                otherHost.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+                otherHost.Client.Bind(new IPEndPoint(IPAddress.Any, 1566));
+                var reply = Encoding.UTF8.GetBytes("not a device");
+                Task.Run(() =>
+                {
+                    var from = new IPEndPoint(IPAddress.Any, 0);
+                    try
+                    {
+                        while (otherHost.Receive(ref from) != null)
+                            otherHost.Send(reply, reply.Length, from);
+                    }
+                    catch (Exception e) when (e is SocketException || e is ObjectDisposedException)
+                    {
+                    }
+                });
+                for (int attempt = 0; attempt < 3 && Ui.Run(() => devices.Items.Count) == 0; attempt++)
+                {
+                    Ui.Click(Ui.Field<Button>(form, "btnSearch"));
+                    Ui.WaitFor(() => devices.Items.Count > 0, 3000);
+                }
             }
             Assert.Equal("127.0.0.1,02:00:00:00:15:66,UPyBoard", Ui.Run(() => devices.Text));
 

@@ -33,8 +33,7 @@ namespace Common.Configurations
         private ConcurrentDictionary<string, IExtendedConfigTask> extendedConfigFileTask;
 
         /// <summary>
-        /// Creates an empty config.json when none exists, so the first read returns null and
-        /// callers of GetConfigCoreAsync must handle null.
+        /// Creates an empty config.json when none exists; an empty file reads as an empty config.
         /// </summary>
         private Task<FenrinixInternalConfig> LoadConfigAsync()
         {
@@ -45,7 +44,7 @@ namespace Common.Configurations
                     File.Create(path).Dispose();
                 // Read and written as GB2312, so the file must stay in that encoding or non-ASCII
                 // text will not round-trip.
-                return JsonConvert.DeserializeObject<FenrinixInternalConfig>(File.ReadAllText(path, Encoding.GetEncoding("GB2312")));
+                return JsonConvert.DeserializeObject<FenrinixInternalConfig>(File.ReadAllText(path, Encoding.GetEncoding("GB2312"))) ?? new FenrinixInternalConfig();
             });
         }
 
@@ -65,8 +64,7 @@ namespace Common.Configurations
         }
 
         /// <summary>
-        /// Writes the file first, then restarts the load, so later reads see what was saved; a null
-        /// config here throws on the assignment.
+        /// Writes the file first, then restarts the load, so later reads see what was saved.
         /// </summary>
         public void SaveLangConfigAsync(string lang)
         {
@@ -96,11 +94,11 @@ namespace Common.Configurations
             if (string.IsNullOrEmpty(value: path))
                 throw new ArgumentException(message: "Can not be null or empty", paramName: nameof(path));
             var builderPath = Path.Combine(CONFIG_DIR, path);
-            // An optional file that is missing throws here, while a missing required file is
+            // A required file that is missing throws here, while a missing optional file is
             // allowed and later loads as null.
             if (!File.Exists(path: builderPath))
             {
-                if (optional)
+                if (!optional)
                     throw new FileNotFoundException(builderPath);
             }
             var newLoadTask = new ExtendedConfigTask<TOption>(builderPath, encoding, optional);
@@ -171,10 +169,8 @@ namespace Common.Configurations
             {
                 if (string.IsNullOrEmpty(filePath))
                     throw new ArgumentException("message", nameof(filePath));
-                // Only a null encoding sets the field; a given encoding is never stored and stays
-                // null, and reads and writes here never use it.
-                if (encoding == null)
-                    this.encoding = Encoding.UTF8;
+                // Without an encoding the file is read and written as UTF-8 with no byte order mark.
+                this.encoding = encoding ?? new UTF8Encoding(false);
                 this.filePath = filePath;
                 this.optional = optional;
                 loadTask = Task.Run(LoadConfigAsync);
@@ -199,9 +195,7 @@ namespace Common.Configurations
             {
                 if (typeof(T) == typeof(TOption) || typeof(T).IsSubclassOf(typeof(TOption)))
                 {
-                    // Written without an explicit encoding, so the file is always the default
-                    // UTF-8 whatever encoding was asked for.
-                    await Task.Run(() => { File.WriteAllText(filePath, JsonConvert.SerializeObject(option)); });
+                    await Task.Run(() => { File.WriteAllText(filePath, JsonConvert.SerializeObject(option), encoding); });
                     loadTask = Task.Run(LoadConfigAsync);
                     return;
                 }
@@ -212,7 +206,7 @@ namespace Common.Configurations
             {
                 if (option == null)
                     throw new Exception($"option can not be null!");
-                await Task.Run(() => { File.WriteAllText(filePath, JsonConvert.SerializeObject(option)); });
+                await Task.Run(() => { File.WriteAllText(filePath, JsonConvert.SerializeObject(option), encoding); });
                 loadTask = Task.Run(LoadConfigAsync);
             }
 
@@ -220,15 +214,15 @@ namespace Common.Configurations
             {
                 return Task.Run(() =>
                 {
-                    // A missing optional file faults the load task, so GetOption rethrows; a
-                    // missing required file gives null.
+                    // A missing required file faults the load task, so GetOption rethrows; a
+                    // missing optional file gives null.
                     if (!File.Exists(filePath))
                     {
-                        if (this.optional)
+                        if (!this.optional)
                             throw new FileNotFoundException(filePath);
                         return default(T);
                     }
-                    return JsonConvert.DeserializeObject<T>(File.ReadAllText(filePath));
+                    return JsonConvert.DeserializeObject<T>(File.ReadAllText(filePath, encoding));
                 });
             }
 

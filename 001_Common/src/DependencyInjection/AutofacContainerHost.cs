@@ -18,6 +18,7 @@ namespace Common.DependencyInjection
     {
         private const string LOG_TEMPLATE = "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{Level:u3}] [{Properties:j}] {Message:lj}{NewLine}{Exception}";
         private ContainerBuilder containerBuilder;
+        private readonly List<Action<ContainerBuilder>> registrations = new List<Action<ContainerBuilder>>();
         private IContainer container;
         private readonly ILogger logger;
 
@@ -44,12 +45,12 @@ namespace Common.DependencyInjection
         public IContainer Container => container;
 
         /// <summary>
-        /// Registrations apply only to the next Build; anything added after Build is not visible to
+        /// Registrations apply from the next Build on; anything added after Build is not visible to
         /// the current container.
         /// </summary>
         public AutofacContainerHost Register(Action<ContainerBuilder> action)
         {
-            action(containerBuilder);
+            registrations.Add(action);
             return this;
         }
 
@@ -85,6 +86,9 @@ namespace Common.DependencyInjection
         /// </summary>
         public void Build()
         {
+            // A builder builds once, so each Build gets a new one with every registration made so far.
+            containerBuilder = new ContainerBuilder();
+            registrations.ForEach(action => action(containerBuilder));
             var tempContainer = containerBuilder.Build();
             if (container != null)
             {
@@ -100,6 +104,7 @@ namespace Common.DependencyInjection
         public void Stop()
         {
             container?.Dispose();
+            (logger as IDisposable)?.Dispose();
         }
 
         /// <summary>

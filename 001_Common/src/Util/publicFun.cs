@@ -191,10 +191,10 @@ namespace Common.Util
 
             //以%分割字符串，并去掉空字符
             string[] chars = hs.Split(new char[] { '%' }, StringSplitOptions.RemoveEmptyEntries);
-            byte[] bytes = new byte[chars.Length - 1];//注意这里把第一个剔除了。所以bytes长度-1;
-            for (int i = 1; i < chars.Length; i++)
+            byte[] bytes = new byte[chars.Length];
+            for (int i = 0; i < chars.Length; i++)
             {
-                bytes[i - 1] = Convert.ToByte(chars[i], 16);
+                bytes[i] = Convert.ToByte(chars[i], 16);
             }
             return encode.GetString(bytes);
         }

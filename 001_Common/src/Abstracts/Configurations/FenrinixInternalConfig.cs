@@ -3,8 +3,7 @@ using Newtonsoft.Json.Linq;
 namespace Common.Abstracts.Configurations
 {
     /// <summary>
-    /// Settings kept in config.json; a missing or empty file deserializes to null rather than an
-    /// empty object.
+    /// Settings kept in config.json; a missing or empty file reads as an empty object.
     /// Built-in settings the tool reads at startup; the string fields are not parsed in this file.
     /// </summary>
     public class FenrinixInternalConfig

@@ -73,11 +73,20 @@ namespace Common.Communication.Net
                     int length = socket.ReceiveFrom(buffer, ref remoteEndPoint);
                     string text = encoding.GetString(buffer, 0, length);
                     logger.Debug($"recv broadcast[{adapterName}] {length} {text}{Environment.NewLine}" + ByteArrayUtil.ToHexString(buffer, 0, length), "DefaultDebug");
-                    // The marker text is removed before parsing; a reply that is not valid JSON
-                    // throws and ends this receive loop.
-                    var device = JsonConvert.DeserializeObject<DiscoveredDevice>(text.Replace("FENRINIX1566", ""));
-                    // The device IP comes from the sender's address, not from the reply body.
-                    device.IP = ((IPEndPoint)remoteEndPoint).Address.ToString();
+                    // The marker text is removed before parsing; a reply that is not a device's
+                    // JSON is logged and passed over.
+                    DiscoveredDevice device;
+                    try
+                    {
+                        device = JsonConvert.DeserializeObject<DiscoveredDevice>(text.Replace("FENRINIX1566", ""));
+                        // The device IP comes from the sender's address, not from the reply body.
+                        device.IP = ((IPEndPoint)remoteEndPoint).Address.ToString();
+                    }
+                    catch (Exception ex)
+                    {
+                        logger.Error($"recv broadcast[{adapterName}] not a device reply", ex, "DefaultError");
+                        continue;
+                    }
                     await func.Invoke(device);
                 }
                 Thread.Sleep(100);

@@ -12,7 +12,6 @@ namespace Common.Communication.Net
 {
     class BroadcastManager : IBroadcastManager
     {
-        private static IList<BroadcastClass> broadcastClasses = new List<BroadcastClass>();
         private readonly ISimpleLogger logHelper;
 
         public BroadcastManager(ISimpleLogger logHelper)
@@ -33,20 +32,27 @@ namespace Common.Communication.Net
         /// </summary>
         private async Task SendBroadcast(CancellationToken token, Func<DiscoveredDevice, Task> func, int LocalPort, string searchPro = "www.fenrinix.cn:48899")
         {
-
-            foreach ((NetworkInterface adapter, IPAddressInformation address) item in BroadcastAllNetwork())
+            // Each search keeps its own sockets, so searches running at the same time stay apart.
+            IList<BroadcastClass> broadcastClasses = new List<BroadcastClass>();
+            try
             {
-                BroadcastClass broadcastClass = new BroadcastClass(item.adapter.Name, item.address.Address, LocalPort, searchPro, token, CreateDiscoveredFunc(func),logHelper);
-                broadcastClasses.Add(broadcastClass);
+                foreach ((NetworkInterface adapter, IPAddressInformation address) item in BroadcastAllNetwork())
+                {
+                    BroadcastClass broadcastClass = new BroadcastClass(item.adapter.Name, item.address.Address, LocalPort, searchPro, token, CreateDiscoveredFunc(func),logHelper);
+                    broadcastClasses.Add(broadcastClass);
+                }
+            }
+            catch
+            {
+                // A socket that cannot bind ends the search; those already open are stopped first.
+                await Task.WhenAll(broadcastClasses.Select(i => i.Stop()));
+                throw;
             }
 
-            // Replies are collected for about a second; Stop then waits for receive loops that run
-            // until the token is cancelled.
-            Thread.Sleep(1000);
+            // Replies are collected for about a second without blocking the caller; Stop then waits
+            // for receive loops that run until the token is cancelled.
+            await Task.Delay(1000);
             await Task.WhenAll(broadcastClasses.Select(i => i.Stop()));
-            // The list is static, so searches running at the same time share and clear each
-            // other's entries.
-            broadcastClasses.Clear();
             logHelper.Debug("end broadcast");
         }
 

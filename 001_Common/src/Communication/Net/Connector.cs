@@ -39,7 +39,15 @@ namespace Common.Communication.Net
             this.ip = ip ?? throw new ArgumentNullException(nameof(ip));
             remoteport = RemotePort;
             socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-            socket.Bind(new IPEndPoint(bindIP, bindPort)); //绑定
+            try
+            {
+                socket.Bind(new IPEndPoint(bindIP, bindPort)); //绑定
+            }
+            catch
+            {
+                socket.Close();
+                throw;
+            }
             cts = new CancellationTokenSource();
             //开启等待接收数据
             recvTask = RecvLoop();
@@ -62,9 +70,9 @@ namespace Common.Communication.Net
                     // bytes returned by ReceiveFrom are valid.
                     byte[] recvBuf = ArrayPool<byte>.Shared.Rent(this.socket.Available);
 
-                    var len = this.socket.ReceiveFrom(recvBuf, ref ipep);
                     try
                     {
+                        var len = this.socket.ReceiveFrom(recvBuf, ref ipep);
                         this.logger.Information("RX:" + publicFun.byteToHexStr(recvBuf.AsSpan().Slice(0, len).ToArray()));
                         // The slice is copied to a fresh array because the rented buffer goes back
                         // to the pool in finally; handlers must not see pooled memory.
@@ -72,8 +80,8 @@ namespace Common.Communication.Net
                     }
                     catch (Exception ex)
                     {
-                        // Handler exceptions are caught so one faulty subscriber cannot end the
-                        // receive loop.
+                        // Receive and handler exceptions are caught so that a socket error or one
+                        // faulty subscriber cannot end the receive loop.
                         this.logger.Error($"fire UdpRecvEvent failed!", ex, LOG_GROUP);
                     }
                     finally

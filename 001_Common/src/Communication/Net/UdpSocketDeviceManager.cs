@@ -54,6 +54,8 @@ namespace Common.Communication.Net
                         // Cancelling the source makes the await throw TaskCanceledException, which
                         // triggers the retry.
                         ct.Register(state => ((TaskCompletionSource<byte[]>)state).TrySetCanceled(), tcs);
+                        // The source, with its timer and registration, is released once the wait ends.
+                        tcs.Task.ContinueWith(t => cancelToken.Dispose());
                     }
                     SendCore(buf, tcs);
                     return await tcs.Task.ConfigureAwait(false);

@@ -136,7 +136,7 @@ namespace Common.Communication.SP
                 }
                 catch (Exception ex)
                 {
-                    
+                    logger.Error("CommandSender_DataReceived:", ex, "DefaultError");
                 }
             }
         }
@@ -218,9 +218,10 @@ namespace Common.Communication.SP
                         }
                         int index = -1;
 
-                        for (int i = 0; i < FmHead.Length; i++)//通信指令所有的开头
+                        // Headers count only on byte boundaries, and the nearest one is taken.
+                        for (int i = 0; i < StrRecData.Length; i += 2)//通信指令所有的开头
                         {
-                            index = StrRecData.IndexOf(FmHead[i]);
+                            index = IsHead(StrRecData, i) ? i : -1;
 
                             if (index != -1)
                             {
@@ -228,16 +229,18 @@ namespace Common.Communication.SP
                                 if (index == 0)
                                 {
                                     //开头式时寻找下一个开头标志。无则直接解析
-                                    for (int u = 0; u < FmHead.Length; u++)
+                                    for (int u = 2; u < StrRecData.Length; u += 2)
                                     {
-                                        // Searching from position 1 skips the header at the start;
-                                        // the text up to the next header is taken as one frame.
-                                        index = StrRecData.IndexOf(FmHead[u], 1);
+                                        // The nearest later header on a byte boundary ends the frame
+                                        // when the text up to it passes CRC.
+                                        index = IsHead(StrRecData, u) ? u : -1;
                                         if (index != -1)
                                         {
                                             string DataRecData = StrRecData.Substring(0, index);
-                                            // A frame that fails CRC is dropped; either way the
-                                            // text is cut at the next header and parsing retries.
+                                            // A header pattern inside a payload or CRC neither ends a
+                                            // frame nor starts one, and is passed over. Text that
+                                            // fails CRC before a header starting a valid frame is
+                                            // dropped, and the text is cut there.
                                             if (SoftCRC16.CheckCRC16(publicFun.HexStringToByteArray(DataRecData)))
                                             {
 
@@ -271,6 +274,8 @@ namespace Common.Communication.SP
                                             }
                                             else
                                             {
+                                                if (!StartsFrame(StrRecData, index))
+                                                    continue;
                                                 lock (DataRecDatasLock)//截去已解析部分
                                                 {
                                                     StrRecData = StrRecData.Substring(index);
@@ -362,6 +367,25 @@ namespace Common.Communication.SP
                 // Joining the current thread with a timeout just waits 2 ms.
                 Thread.CurrentThread.Join(2);
             }
+        }
+        /// <summary>Whether one of the known headers starts at index of the hex text.</summary>
+        private bool IsHead(string text, int index)
+        {
+            return Array.IndexOf(FmHead, text.Substring(index, Math.Min(4, text.Length - index))) != -1;
+        }
+
+        /// <summary>
+        /// Whether a frame passing CRC starts at start and ends at a later header or at the end of
+        /// the hex text.
+        /// </summary>
+        private bool StartsFrame(string text, int start)
+        {
+            for (int end = start + 2; end <= text.Length; end += 2)
+            {
+                if ((end == text.Length || IsHead(text, end)) && SoftCRC16.CheckCRC16(publicFun.HexStringToByteArray(text.Substring(start, end - start))))
+                    return true;
+            }
+            return false;
         }
 #region 发送数据
         /// <summary>
