@@ -111,17 +111,21 @@ namespace Tests
         public void DownloadingFirmwareStoresTheChosenFile(string link) => Run(link, form =>
         {
             var firmware = Path.Combine(ProgramFolder(), $"firmware-{link}.bin");
-            File.WriteAllText(firmware, string.Join("\n", Enumerable.Range(0, 40).Select(i => $"firmware line {i}")));
+            var image = Enumerable.Range(0, 600).Select(i => (byte)(1 + i * 37 % 255)).ToArray();
+            File.WriteAllBytes(firmware, image);
             Ui.Click(Ui.Field<ToolStripButton>(form, "toolStrip_DownFw"));
             Ui.ChooseFile(firmware);
-            Assert.True(Ui.WaitFor(() => SameFile(firmware, board.File("firmware", Path.GetFileName(firmware)))));
+            var stored = board.File("firmware", Path.GetFileName(firmware));
+            Assert.True(Ui.WaitFor(() => File.Exists(stored) && File.ReadAllBytes(stored).SequenceEqual(image)));
         });
 
         [Theory]
         [MemberData(nameof(LinkKinds))]
         public void StartingDebugShowsTheBoardLogInItsColours(string link) => Run(link, form =>
         {
+            var acknowledged = board.Count($"[{link}] log acknowledged");
             var log = StartDebug(form);
+            Assert.True(Ui.WaitFor(() => board.Count($"[{link}] log acknowledged") >= acknowledged + 3));
             Ui.Run(() =>
             {
                 Assert.Equal(Color.FromArgb(255, 54, 182), Ui.ColourOf(log, "debug start main.py"));
@@ -149,7 +153,7 @@ namespace Tests
                 Ui.Click(Ui.Field<Button>(form, "btn_Send"));
                 Assert.Equal("请输入要发送的指令！", Ui.AnswerMessage());
             }
-            foreach (var text in new[] { $"print('{link}')", $"# {link} " + new string('x', 300) })
+            foreach (var text in new[] { $"print('{link}')", $"# {link} " + new string('中', 100) })
             {
                 Ui.Run(() => command.Text = text);
                 Ui.Click(Ui.Field<Button>(form, "btn_Send"));

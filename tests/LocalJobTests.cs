@@ -73,6 +73,9 @@ namespace Tests
                 tree.SelectedNode = Node(tree, "led");
                 Assert.Equal("指示灯参数\r\n", info.Text);
 
+                tree.SelectedNode = Node(tree, "0");
+                Assert.Equal("第一路继电器\r\n", info.Text);
+
                 tree.SelectedNode = Node(tree, "mode:1");
                 Assert.Equal("此参数不可配置！\r\n", info.Text);
                 Assert.False(Ui.Field<TextBox>(form, "txt_ParamsData").Enabled);
@@ -194,11 +197,14 @@ namespace Tests
                 typeof(frmMain).GetMethod("RecordLog", BindingFlags.NonPublic | BindingFlags.Instance)
                     .Invoke(form, new object[] { "\x1b[31mfailed\x1b[0m\x1b[33mwarned\x1b[0m\x1b[35mnoted\x1b[0m\x1b[36mran\x1b[0m", 0 });
                 typeof(frmMain).GetMethod("RecordLog", BindingFlags.NonPublic | BindingFlags.Instance)
+                    .Invoke(form, new object[] { "\x1b[35mstarted\x1b[0m\x1b[36mtook 10ms\x1b[0m\r\n", 0 });
+                typeof(frmMain).GetMethod("RecordLog", BindingFlags.NonPublic | BindingFlags.Instance)
                     .Invoke(form, new object[] { "plain text", 10 });
                 Assert.Equal(Color.FromArgb(255, 95, 95), Ui.ColourOf(box, "failed"));
                 Assert.Equal(Color.FromArgb(255, 255, 55), Ui.ColourOf(box, "warned"));
                 Assert.Equal(Color.FromArgb(255, 54, 182), Ui.ColourOf(box, "noted"));
                 Assert.Equal(Color.FromArgb(55, 255, 220), Ui.ColourOf(box, "ran"));
+                Assert.Equal(Color.FromArgb(55, 255, 220), Ui.ColourOf(box, "took 10ms"));
                 Assert.Equal(Color.Snow, Ui.ColourOf(box, "plain text"));
 
                 box.Select(box.TextLength, 0);

@@ -54,7 +54,7 @@ namespace Tests
             Assert.Equal(("cmd", "reboot"), (inner.GetT.Fun, inner.data));
 
             var text = "{\"fun\":\"cmd\",\"len\":6}\0重启设备";
-            var longer = OrderResult.parseOrderResult(BuildOrders.ToBuildDatas(1, (ushort)text.Length, text));
+            var longer = OrderResult.parseOrderResult(BuildOrders.ToBuildSingleData((ushort)text.Length, text));
             Assert.Equal(text, longer.JsonData);
         }
 

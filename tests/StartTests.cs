@@ -1,3 +1,6 @@
+using System;
+using System.Drawing;
+using System.IO;
 using System.Windows.Forms;
 using Tests.Helpers;
 using UPyTool;
@@ -7,10 +10,27 @@ namespace Tests
 {
     public class StartTests
     {
+        /// <summary>Started from another folder, with a logo.ico beside the program.</summary>
         [Fact]
         public void MainWindowStartsWithTitleVersionTabsAndToolbar()
         {
-            var form = Ui.NewMainForm();
+            var logo = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "logo.ico");
+            using (var file = File.Create(logo))
+                SystemIcons.Application.Save(file);
+            var folder = Environment.CurrentDirectory;
+            // The container, with its config folder, is set up first, as the program's Main does.
+            Assert.NotNull(Ui.Host);
+            Environment.CurrentDirectory = Path.GetTempPath();
+            frmMain form;
+            try
+            {
+                form = Ui.NewMainForm();
+            }
+            finally
+            {
+                Environment.CurrentDirectory = folder;
+                File.Delete(logo);
+            }
             try
             {
                 Ui.Run(() =>

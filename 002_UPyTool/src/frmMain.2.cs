@@ -161,8 +161,8 @@ namespace UPyTool
         private void btn_ModifyParams_Click(object sender, EventArgs e)
         {
             // initParamLabel leaves the label as "param:", so this returns when no editable value
-            // is loaded. Any parameter whose own name contains "param" is blocked here too.
-            if (lbl_ParamName.Text.Contains("param")) return;
+            // is loaded.
+            if (lbl_ParamName.Text == "param:") return;
             if (treeView_Params.SelectedNode == null) return;
             try
             {
@@ -200,15 +200,14 @@ namespace UPyTool
                     else
                     {
                         // Numeric values must lie inside Range and on the Step grid counted from
-                        // Range[0]. With Range [0,100] and Step 5, 35 passes and 37 fails. A value
-                        // with a fraction throws in int.Parse and lands in the catch block, which
-                        // logs the error and leaves the tree unchanged. A Step of 0 also throws
-                        // here.
-                        if (int.Parse(modifyStr) > int.Parse(jo.Range[1].ToString()) || int.Parse(modifyStr) < int.Parse(jo.Range[0].ToString()))
+                        // Range[0]. With Range [0,100] and Step 5, 35 passes and 37 fails, and so
+                        // does 35.5. A Step of 0 sets no grid.
+                        if (!decimal.TryParse(modifyStr, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out decimal value)
+                            || value > int.Parse(jo.Range[1].ToString()) || value < int.Parse(jo.Range[0].ToString()))
                         {
                             format = false;
                         }
-                        else if ((int.Parse(modifyStr) - int.Parse(jo.Range[0].ToString())) % jo.Step != 0)
+                        else if (jo.Step != 0 && (value - int.Parse(jo.Range[0].ToString())) % jo.Step != 0)
                         {
                             format = false;
                         }
@@ -317,9 +316,7 @@ namespace UPyTool
                 {
                     cmb_LocalIP.Items.Add("127.0.0.1");
                 }
-                // FindString matches by prefix, so an address that begins with an existing entry's
-                // text is skipped.
-                if (cmb_LocalIP.FindString(item) == -1)//查找是否已在combox中
+                if (cmb_LocalIP.FindStringExact(item) == -1)//查找是否已在combox中
                     cmb_LocalIP.Items.Add(item);
             }
         }
@@ -390,6 +387,7 @@ namespace UPyTool
                 PaintTreeView(treeView_PyFlie, fullPath);
                 treeView_PyFlie.ExpandAll();
             }
+            d.Dispose();
         }
         private void PaintTreeView(TreeView treeView, string fullPath)
         {

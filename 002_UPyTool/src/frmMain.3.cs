@@ -110,10 +110,7 @@ namespace UPyTool
                 }
                 else
                 {
-                    // When the path ends on a scalar, only the first property of the current
-                    // object is set, whatever its name; the path entry being matched is not used
-                    // here.
-                    jProperty = currentJProperty[0];
+                    // When the path ends on a scalar, the property it matched is set.
                     jProperty.Value = jsonValue;
                     break;
                 }
@@ -180,13 +177,13 @@ namespace UPyTool
             }
             else
             {
-                // Other enum values list every allowed value, e.g. {1,2,4} gives "[1,2,4]"; with
-                // one value only "1]" is produced, and with none, an empty string.
+                // Other enum values list every allowed value, e.g. {1,2,4} gives "[1,2,4]" and {1}
+                // gives "[1]"; with none, an empty string.
                 for (int i = 0; i < range.Length; i++)
                 {
                     if (i == range.Length - 1)
                     {
-                        rangeStr += range[i].ToString() + "]";
+                        rangeStr += (i == 0 ? "[" : "") + range[i].ToString() + "]";
                     }
                     else if (i == 0)
                     {
@@ -314,8 +311,9 @@ namespace UPyTool
                     if (isLeaf)
                     {
                         // The leaf's own text is shown and editing is always turned off for leaf
-                        // nodes.
-                        LeafInfo leafInfo = JsonConvert.DeserializeObject<LeafInfo>((jProperty.Value as JObject).ToString());
+                        // nodes. jObject is where the walk ended, which is also an object element
+                        // of an array.
+                        LeafInfo leafInfo = JsonConvert.DeserializeObject<LeafInfo>(jObject.ToString());
                         if (!string.IsNullOrEmpty(leafInfo.Myself))
                         {
                             infoList.Add(leafInfo.Myself);
@@ -324,7 +322,7 @@ namespace UPyTool
                     }
                     else
                     {
-                        jo = JsonConvert.DeserializeObject<ParamsInfo>((jProperty.Value as JObject).ToString());
+                        jo = JsonConvert.DeserializeObject<ParamsInfo>(jObject.ToString());
                         if (jo.Noset == 1)
                         {
                             infoList.Add("此参数不可配置！");

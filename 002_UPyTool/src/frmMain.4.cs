@@ -284,13 +284,10 @@ namespace UPyTool
                                         if (talkLength < spdbuf.Length + buf.Length)
                                         {
                                             // Example: with talkLength 256, a 56-byte header and a
-                                            // 450-byte body, fmLength is 200. That gives 450/200+1
-                                            // = 3 frames of 200, 200 and 50 bytes.
+                                            // 450-byte body, fmLength is 200. That gives 3 frames
+                                            // of 200, 200 and 50 bytes, and a 400-byte body 2.
                                             ushort fmLength = (ushort)(talkLength - (ushort)spdbuf.Length);
-                                            // The +1 is applied even when the body divides evenly.
-                                            // 400/200 gives 3 frames, and the last slice is then
-                                            // empty but is still sent with its header.
-                                            ushort fmsum = (ushort)((buf.Length / fmLength) + 1);
+                                            ushort fmsum = (ushort)((buf.Length + fmLength - 1) / fmLength);
                                             FmSum = fmsum;
                                             // The start frame announcing fmsum is queued before
                                             // the numbered data frames. Data frames are numbered
@@ -418,7 +415,7 @@ namespace UPyTool
                                                     if (talkLength < pydbuf.Length + buf.Length)
                                                     {
                                                         ushort fmLength = (ushort)(talkLength - (ushort)pydbuf.Length);
-                                                        ushort fmsum = (ushort)((buf.Length / fmLength) + 1);
+                                                        ushort fmsum = (ushort)((buf.Length + fmLength - 1) / fmLength);
                                                         FmSum = fmsum;
                                                         lisSendOrder.Add(new orderObject(BuildOrders.ToBuildDatasStart(fmsum), 3, orderStatus.osUnExcuted, orderType.DowmPyToDev));
                                                         for (int i = 0; i < fmsum; i++)
@@ -501,13 +498,11 @@ namespace UPyTool
                                     logger.Information("上下位机连接成功！正在下载固件到设备，请稍等...");
                                     OnStatus("", "上下位机连接成功！正在下载固件到设备，请稍等...");
                                     talkLength = orderResult.DataLength;
-                                    // The firmware file is read as text and re-encoded as UTF-8.
-                                    // Len is therefore the UTF-8 byte count of that text, not the
+                                    // The firmware file is sent as its raw bytes, so Len is the
                                     // size of the file on disk.
-                                    using (var fileData = File.OpenText(fwPath))
+                                    using (var fileData = File.OpenRead(fwPath))
                                     {
-                                        string pyFileConent = fileData.ReadToEnd();
-                                        var buf = Encoding.UTF8.GetBytes(pyFileConent);
+                                        var buf = new BinaryReader(fileData).ReadBytes((int)fileData.Length);
                                         var sendPyd = new FwdProto()
                                         {
                                             Fun = "fwd",
@@ -523,7 +518,7 @@ namespace UPyTool
                                             // transfers: talkLength less the fwd header length is
                                             // the payload available in each frame.
                                             ushort fmLength = (ushort)(talkLength - (ushort)pydbuf.Length);
-                                            ushort fmsum = (ushort)((buf.Length / fmLength) + 1);
+                                            ushort fmsum = (ushort)((buf.Length + fmLength - 1) / fmLength);
                                             FmSum = fmsum;
                                             lisSendOrder.Add(new orderObject(BuildOrders.ToBuildDatasStart(fmsum), 3, orderStatus.osUnExcuted, orderType.DownFwToDev));
                                             for (int i = 0; i < fmsum; i++)
@@ -621,12 +616,12 @@ namespace UPyTool
                                 order.orderstatus = orderStatus.osFailure;
                                 break;
                             case OrderResultType.Data:
-                                // In this branch the log frame is only inspected, never
-                                // acknowledged. The DebugAllFlie and StopDebug branches do write
-                                // the return bytes back.
+                                // Each log frame is acknowledged, as in the DebugAllFlie and
+                                // StopDebug branches.
                                 if (orderResult.JsonData.Contains("log"))
                                 {
                                     var log = InnerProtolResult<LogProto>.ParseInnerData(orderResult.JsonData);
+                                    CommandSender.Instance.WriteByte(orderResult.returnOrders);
                                     if (orderResult.returnOrders[0] == 0xb6)
                                     {
                                         if (log.data.Contains("debug stop"))
@@ -782,33 +777,29 @@ namespace UPyTool
                                     if (talkLength < spdStr.Length + scriptBuf.Length)
                                     {
                                         ushort fmLength = (ushort)(talkLength - (ushort)spdStr.Length);
-                                        ushort fmsum = (ushort)((scriptBuf.Length / fmLength) + 1);
+                                        ushort fmsum = (ushort)((scriptBuf.Length + fmLength - 1) / fmLength);
                                         FmSum = fmsum;
-                                        // The start frame is tagged SetDevParams, unlike the
-                                        // Cmd-tagged data and stop frames that follow it. Its
-                                        // reply is therefore handled by the SetDevParams branch.
-                                        lisSendOrder.Add(new orderObject(BuildOrders.ToBuildDatasStart(fmsum), 3, orderStatus.osUnExcuted, orderType.SetDevParams));
+                                        lisSendOrder.Add(new orderObject(BuildOrders.ToBuildDatasStart(fmsum), 3, orderStatus.osUnExcuted, orderType.Cmd));
                                         for (int i = 0; i < fmsum; i++)
                                         {
-                                            string FrameDataOne = "";
+                                            byte[] FrameDataOne;
                                             if (i == fmsum - 1)
                                             {
                                                 var buffSpan = scriptBuf.AsSpan<byte>();
                                                 buffSpan = buffSpan.Slice(i * fmLength);
-                                                // Each part is decoded back to a string on its own.
-                                                // A multi-byte character split across a part
-                                                // boundary will not survive the round trip.
-                                                FrameDataOne = Encoding.UTF8.GetString(buffSpan.ToArray());
+                                                // Each part stays bytes, so a multi-byte character
+                                                // split across a part boundary reaches the device whole.
+                                                FrameDataOne = buffSpan.ToArray();
                                             }
                                             else
                                             {
                                                 var buffSpan = scriptBuf.AsSpan<byte>();
                                                 buffSpan = buffSpan.Slice(i * fmLength, fmLength);
-                                                FrameDataOne = Encoding.UTF8.GetString(buffSpan.ToArray());
+                                                FrameDataOne = buffSpan.ToArray();
                                             }
-                                            var fmscriptStr = spdStr + FrameDataOne;//构造超过长度的拆帧发送的命令
+                                            var fmscriptBuf = Encoding.UTF8.GetBytes(spdStr).Concat(FrameDataOne).ToArray();//构造超过长度的拆帧发送的命令
 
-                                            lisSendOrder.Add(new orderObject(BuildOrders.ToBuildDatas((ushort)(i + 1), talkLength, fmscriptStr), 3, orderStatus.osUnExcuted, orderType.Cmd));
+                                            lisSendOrder.Add(new orderObject(BuildOrders.ToBuildDatas((ushort)(i + 1), fmscriptBuf), 3, orderStatus.osUnExcuted, orderType.Cmd));
                                         }
                                     }
                                     else

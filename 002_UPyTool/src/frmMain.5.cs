@@ -50,18 +50,22 @@ namespace UPyTool
                     {
                         OnStatus("", "获取设备参数完成");
                         getDeviceParamsFlag = false;
-                        foreach (var item in diDevParamsJson)
+                        // The tree belongs to the UI thread, so it is filled there.
+                        this.Invoke((Action)(() =>
                         {
-                            // One root node per file. Slashes are taken out of the key, so "/a/b"
-                            // shows as "ab".
-                            TreeNode tmpParrentNode = new TreeNode
+                            foreach (var item in diDevParamsJson)
                             {
-                                Tag = 1,
-                                Text = item.Key.Replace("/", "")
-                            };
-                            treeView_Params.Nodes.Add(tmpParrentNode);
-                            fillTreeNode(tmpParrentNode, item.Value.ToString());
-                        }
+                                // One root node per file. Slashes are taken out of the key, so "/a/b"
+                                // shows as "ab".
+                                TreeNode tmpParrentNode = new TreeNode
+                                {
+                                    Tag = 1,
+                                    Text = item.Key.Replace("/", "")
+                                };
+                                treeView_Params.Nodes.Add(tmpParrentNode);
+                                fillTreeNode(tmpParrentNode, item.Value.ToString());
+                            }
+                        }));
                         // The state is reset only after the tree has been filled from
                         // diDevParamsJson, because Clear on the next line would empty the source
                         // the loop reads from.
@@ -125,11 +129,11 @@ namespace UPyTool
                     // that contain no escape codes.
                     RecordLog(info.data, info.data.Length);
                     logger.Information(info.data);
-                    // When the log text contains "debug stop", the debug session ends. The frame
-                    // is acknowledged before the stop order is sent.
+                    // Every log frame is acknowledged. When the log text contains "debug stop", the
+                    // debug session ends, and the stop order follows the acknowledgement.
+                    udpSocketDeviceManager.SendWaitRecv(order.returnOrders, TimeSpan.FromSeconds(1), 1);
                     if (info.data.Contains("debug stop"))
                     {
-                        udpSocketDeviceManager.SendWaitRecv(order.returnOrders, TimeSpan.FromSeconds(1), 1);
                         OnStatus("", "调试文件完成！");
                         debugFlag = false;
                         NetCommFlag = false;
@@ -221,7 +225,7 @@ namespace UPyTool
                 {
                     NetCommFlag = false;
                     getDeviceParamsFlag = false;
-                    this.timer_Timeout.Enabled = false;
+                    this.BeginInvoke((Action)(() => timer_Timeout.Enabled = false));
                 }
                 udpSocketDeviceManager.SendWaitRecv(order.returnOrders, TimeSpan.FromSeconds(1), 1);
                 this.BeginInvoke((Action)(() =>
@@ -429,9 +433,7 @@ namespace UPyTool
                 rchtxt_DebugInfo.SelectionStart = pointer;
                 rchtxt_DebugInfo.SelectionLength = length - pointer;
                 rchtxt_DebugInfo.SelectionColor = clr;
-                // The text "10.5" is parsed with the current culture. On a system where the
-                // decimal separator is a comma, this gives a different number.
-                rchtxt_DebugInfo.SelectionFont = new Font("Tahoma", float.Parse("10.5"));
+                rchtxt_DebugInfo.SelectionFont = new Font("Tahoma", 10.5f);
                 this.rchtxt_DebugInfo.Select(this.rchtxt_DebugInfo.TextLength, 0);
                 this.rchtxt_DebugInfo.ScrollToCaret();
             });
@@ -456,12 +458,11 @@ namespace UPyTool
                     {
                         foreach (var logItem in v)
                         {
-                            // Pieces holding "0m" are skipped as reset codes. Any piece whose text
-                            // contains "0m" is dropped as well.
-                            if (!string.IsNullOrEmpty(logItem) && !logItem.Contains("0m"))
+                            // Pieces starting with "0m" are reset codes and are skipped, and so are
+                            // pieces shorter than a code, such as the "0" left of a reset whose "m"
+                            // ended the record.
+                            if (logItem.Length >= 3 && !logItem.StartsWith("0m"))
                             {
-                                // Substring(0, 3) throws if a piece is shorter than three
-                                // characters.
                                 var tag = logItem.Substring(0, 3).ToLower();
                                 // Replace removes the code wherever it appears in the piece, not
                                 // only at the start.
@@ -646,8 +647,10 @@ namespace UPyTool
                 MessageBox.Show("请先进行设备搜索!");
                 return;
             }
-            frmDevDetails frm = new frmDevDetails();
-            frm.ShowDialog();
+            using (frmDevDetails frm = new frmDevDetails())
+            {
+                frm.ShowDialog();
+            }
         }
 
         private async void toolStrip_ParamRestart_Click(object sender, EventArgs e)

@@ -155,9 +155,9 @@ namespace UPyTool
                         if (NetCommFlag) return;
                         NetCommFlag = true;
                         var order = BuildOrders.ToBuildConnect(talkLength);
-                        // The connect handshake here allows 200 seconds per try. The per-frame
-                        // sends after it allow 1 second.
-                        byte[] buffer = await udpSocketDeviceManager.SendWaitRecv(order, TimeSpan.FromSeconds(200d), retryCount: 3);
+                        // The connect handshake and the per-frame sends after it allow 1 second per
+                        // try.
+                        byte[] buffer = await udpSocketDeviceManager.SendWaitRecv(order, TimeSpan.FromSeconds(1d), retryCount: 3);
                         OrderResult ret = OrderResult.parseOrderResult(buffer);
                         if (ret.Type == OrderResultType.OK)
                         {
@@ -206,10 +206,10 @@ namespace UPyTool
                                     // only hold talkLength minus the header length of file data.
                                     ushort nlen = (ushort)(talkLength - (ushort)infoProtoBuffer.Length);
                                     // Frame count is the payload length divided by the room left
-                                    // after the header, plus one. For example, with talkLength
+                                    // after the header, rounded up. For example, with talkLength
                                     // 1024 and a 100-byte header, nlen is 924, and a 2000-byte
-                                    // parameter file gives 2000 / 924 + 1 = 3 frames.
-                                    ushort fmSum = (ushort)(infoBuffer.Length / nlen + 1);
+                                    // parameter file gives 3 frames.
+                                    ushort fmSum = (ushort)((infoBuffer.Length + nlen - 1) / nlen);
                                     FmSum = fmSum;
 
                                     // The device is told the frame total before any data frame is
@@ -398,9 +398,9 @@ namespace UPyTool
                                             ushort nlen = (ushort)(talkLength - (ushort)infoProtoBuffer.Length);
                                             // Split the same way as the parameter download. For
                                             // example, a 5000-byte script with a 124-byte header
-                                            // and talkLength 1024 has nlen 900 and 5000 / 900 + 1
-                                            // = 6 frames, the last one carrying 500 bytes.
-                                            ushort fmSum = (ushort)(infoBuffer.Length / nlen + 1);
+                                            // and talkLength 1024 has nlen 900 and 6 frames, the
+                                            // last one carrying 500 bytes.
+                                            ushort fmSum = (ushort)((infoBuffer.Length + nlen - 1) / nlen);
                                             FmSum = fmSum;
                                             order = BuildOrders.ToBuildDatasStart(FmSum);
                                             buffer = await udpSocketDeviceManager.SendWaitRecv(order, TimeSpan.FromSeconds(1d), retryCount: 3);

@@ -129,8 +129,8 @@ namespace UPyTool
                                     ushort dataLen = (ushort)(this.talkLength - (ushort)jsondata.Length);
                                     // This is the frame count announced to the device before any
                                     // data is sent. For example, 2500 bytes at 1000 per frame
-                                    // gives 2500 / 1000 + 1 = 3 frames.
-                                    ushort Fm_sum = (ushort)((sendLst.Length) / dataLen + 1);
+                                    // gives 3 frames, and 2000 bytes 2.
+                                    ushort Fm_sum = (ushort)((sendLst.Length + dataLen - 1) / dataLen);
                                     FmSum = Fm_sum;
                                     dw = await udpSocketDeviceManager.SendWaitRecv(BuildOrders.ToBuildDatasStart(Fm_sum), TimeSpan.FromSeconds(1), 3);
                                     orderResult = OrderResult.parseOrderResult(dw);
@@ -140,23 +140,25 @@ namespace UPyTool
 
                                         for (int index = 0; index < Fm_sum; index++)
                                         {
-                                            string SendMessage = "";
+                                            byte[] SendMessage;
 
                                             if (index == Fm_sum - 1)
                                             {
                                                 // The last frame takes whatever is left after the
                                                 // full-size frames, so it may be shorter than
                                                 // dataLen.
-                                                SendMessage = System.Text.Encoding.UTF8.GetString(sendLst.AsSpan().Slice(index * dataLen).ToArray());
+                                                SendMessage = sendLst.AsSpan().Slice(index * dataLen).ToArray();
                                             }
                                             else
                                             {
-                                                SendMessage = System.Text.Encoding.UTF8.GetString(sendLst.AsSpan().Slice(index * dataLen, dataLen).ToArray());
+                                                SendMessage = sendLst.AsSpan().Slice(index * dataLen, dataLen).ToArray();
 
                                             }
                                             // Frame numbers sent to the device start at 1, while
-                                            // the loop index starts at 0.
-                                            dw = await udpSocketDeviceManager.SendWaitRecv(BuildOrders.ToBuildDatas((ushort)(index + 1), talkLength, jsondata + SendMessage), TimeSpan.FromSeconds(1), 3);
+                                            // the loop index starts at 0. The bytes are sent as
+                                            // they are, so a character split between frames
+                                            // arrives whole.
+                                            dw = await udpSocketDeviceManager.SendWaitRecv(BuildOrders.ToBuildDatas((ushort)(index + 1), System.Text.Encoding.UTF8.GetBytes(jsondata).Concat(SendMessage).ToArray()), TimeSpan.FromSeconds(1), 3);
                                             orderResult = OrderResult.parseOrderResult(dw);
 
                                             if (orderResult.Type == OrderResultType.OK)
@@ -305,12 +307,10 @@ namespace UPyTool
                         OnStatus("", "下载固件到设备：上下位机连接成功！正在下载固件到设备，请稍等...");
 
                         talkLength = orderResult.DataLength;
-                        // The file is read as text and re-encoded as UTF-8. Len in the header is
-                        // therefore the UTF-8 byte count, not the character count.
-                        using (TextReader tr = File.OpenText(this.fwPath))
+                        // The file is sent as its raw bytes, so Len in the header is its size.
+                        using (FileStream fs = File.OpenRead(this.fwPath))
                         {
-                            string text = tr.ReadToEnd();
-                            byte[] sendLst = System.Text.Encoding.UTF8.GetBytes(text);
+                            byte[] sendLst = new BinaryReader(fs).ReadBytes((int)fs.Length);
                             FwdProto fwd = new FwdProto() { Fun = "fwd", Len = sendLst.Length, File = fwName };
 
                             // The header is turned into bytes here so that every length comparison
@@ -351,8 +351,8 @@ namespace UPyTool
                                 // total length, so only the rest of talkLength carries file bytes.
                                 ushort dataLen = (ushort)(this.talkLength - (ushort)jsondata.Length);
                                 // The same count as for commands: total bytes divided by the
-                                // payload per frame, plus one.
-                                ushort Fm_sum = (ushort)((sendLst.Length) / dataLen + 1);
+                                // payload per frame, rounded up.
+                                ushort Fm_sum = (ushort)((sendLst.Length + dataLen - 1) / dataLen);
                                 FmSum = Fm_sum;
 
                                 dw = await udpSocketDeviceManager.SendWaitRecv(BuildOrders.ToBuildDatasStart(Fm_sum), TimeSpan.FromSeconds(1), 3);

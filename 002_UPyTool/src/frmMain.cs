@@ -204,7 +204,7 @@ namespace UPyTool
             tabcontrol_oparation.SelectedIndex = 1;
             if (File.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "logo.ico")))
             {
-                this.Icon = new Icon("logo.ico");
+                this.Icon = new Icon(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "logo.ico"));
             }
             string strTitle = configHelper.GetConfigCoreAsync().CustomTitle;
             this.Text = strTitle;
@@ -600,8 +600,7 @@ namespace UPyTool
             {
                 return;
             }
-            // If the folder dialog is cancelled the path stays empty, and Path.Combine then yields
-            // bare file names relative to the current directory.
+            // If the folder dialog is cancelled nothing is saved.
             if (this.paramsFilePath == "")
             {
                 FolderBrowserDialog fb = new FolderBrowserDialog();
@@ -609,6 +608,10 @@ namespace UPyTool
                 if (fb.ShowDialog() == DialogResult.OK)
                 {
                     this.paramsFilePath = fb.SelectedPath;
+                }
+                else
+                {
+                    return;
                 }
             }
             foreach (KeyValuePair<string, JObject> lisData in lisTreeView)
@@ -746,6 +749,7 @@ namespace UPyTool
             catch (Exception ex)
             {
                 this.logger.Error($"toolStripBtn_ParamDevData_Click:", ex, "DefaultError");
+                NetCommFlag = false;
             }
         }
         #endregion 
@@ -777,8 +781,9 @@ namespace UPyTool
                         this.OnStatus("", "上下位机连接成功！");
                         this.talkLength = cmdRes.DataLength;
                         // Block parser: t marks the header line of the current block, and a line
-                        // starting with "}" closes it. Every line between the header and the
-                        // closing line becomes one JSON property.
+                        // holding "}" closes it; the next non-empty line heads the next block.
+                        // Every line between the header and the closing line becomes one JSON
+                        // property.
                         int t = 0;
                         int j = 0;
                         int linenum = 8;
@@ -795,11 +800,11 @@ namespace UPyTool
                                 t = i;
                             }
                             j = j + 1;
-                            if (~str.IndexOf("[root]", 0) > 0)
+                            if (~str.IndexOf("[root]", 0) != 0)
                             {
                                 t = 0;
                             }
-                            else if (str.Substring(0, 1) == "}" || ~str.IndexOf("}", 0) > 0)
+                            else if (str.Substring(0, 1) == "}" || ~str.IndexOf("}", 0) != 0)
                             {
                                 JObject dest = new JObject();
                                 try
@@ -824,17 +829,20 @@ namespace UPyTool
                                         nNode.Tag = 0;
                                         nNode.Text = this.txt_ParamsData.Lines[t];
                                         nNode.ForeColor = Color.Red;
-                                        this.treeView_Params.Nodes[index - 1]=nNode;
+                                        if (this.index >= 1) this.treeView_Params.Nodes[index - 1] = nNode;
                                         this.logger.Warning("检测到数据存在重复键名(" + this.txt_ParamsData.Lines[t] + ")，请检查修正后再下载！\r\n跳转到行数：" + (t + 1).ToString(), "DefaultInformation", null);
                                         OnStatus("", "检测到数据存在重复键名(" + this.txt_ParamsData.Lines[t] + ")，请检查修正后再下载！", this.txt_ParamsData.GetFirstCharIndexFromLine(t));
+                                        NetCommFlag = false;
                                         return;
                                     }
                                     diSLData.Add(this.txt_ParamsData.Lines[t], dest);
+                                    j = 0;
                                 }
                                 catch (Exception)
                                 {
                                     this.logger.Warning("数据键名存在无效字符导致无法下载！", "DefaultInformation", null);
                                     OnStatus("", "数据键名存在无效字符导致无法下载！", this.txt_ParamsData.GetFirstCharIndexFromLine(t));
+                                    NetCommFlag = false;
                                     return;
                                 }
                             }
@@ -848,6 +856,7 @@ namespace UPyTool
                             fillTreeNode(this.treeView_Params.Nodes[linenum - 8], dispiData.Value.ToString());
                             linenum++;
                         }
+                        NetCommFlag = false;
                     }
                     else if (cmdRes.Type == OrderResultType.ERR)
                     {
@@ -876,11 +885,11 @@ namespace UPyTool
                             t = i;
                         }
                         j = j + 1;
-                        if (~str.IndexOf("[root]", 0) > 0)
+                        if (~str.IndexOf("[root]", 0) != 0)
                         {
                             t = 0;
                         }
-                        else if (str.Substring(0, 1) == "}" || ~str.IndexOf("}", 0) > 0)
+                        else if (str.Substring(0, 1) == "}" || ~str.IndexOf("}", 0) != 0)
                         {
                             JObject dest = new JObject();
                             try
@@ -899,12 +908,13 @@ namespace UPyTool
                                     nNode.Tag = 0;
                                     nNode.Text = this.txt_ParamsData.Lines[t];
                                     nNode.ForeColor = Color.Red;
-                                    this.treeView_Params.Nodes[index - 1] = nNode;
+                                    if (this.index >= 1) this.treeView_Params.Nodes[index - 1] = nNode;
                                     this.logger.Warning("检测到数据存在重复键名(" + this.txt_ParamsData.Lines[t] + ")，请检查修正后再下载！\r\n跳转到行数：" + (t + 1).ToString(), "DefaultInformation", null);
                                     OnStatus("", "检测到数据存在重复键名(" + this.txt_ParamsData.Lines[t] + ")，请检查修正后再下载！", this.txt_ParamsData.GetFirstCharIndexFromLine(t));
                                     return;
                                 }
                                 diSLData.Add(this.txt_ParamsData.Lines[t], dest);
+                                j = 0;
                             }
                             catch (Exception)
                             {
@@ -929,6 +939,7 @@ namespace UPyTool
             catch (Exception ex)
             {
                 this.logger.Error($"toolStripBtn_ParamDowload_Click:", ex, "DefaultError");
+                NetCommFlag = false;
             }
         }
         #endregion

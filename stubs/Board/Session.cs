@@ -107,6 +107,8 @@ namespace Board
                 case "B8":
                     if (streaming)
                         acks.Add(result);
+                    else if (result.Cmd == "B6")
+                        Console.WriteLine($"[{name}] log acknowledged");
                     break;
             }
         }

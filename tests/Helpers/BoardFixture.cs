@@ -41,6 +41,12 @@ namespace Tests.Helpers
                 return Log.Contains(line);
         }
 
+        public int Count(string line)
+        {
+            lock (Log)
+                return Log.FindAll(l => l == line).Count;
+        }
+
         public string File(params string[] parts) => System.IO.Path.Combine(Storage, System.IO.Path.Combine(parts));
 
         private static Process Start(string file, string arguments) =>

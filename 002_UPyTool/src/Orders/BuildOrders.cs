@@ -52,8 +52,6 @@ namespace UPyTool.Orders
 
         public static byte[] ToBuildDatas(ushort fmNum, byte[] payload) => Frame((byte)'8', new[] { fmNum, (ushort)payload.Length }, payload);
 
-        public static byte[] ToBuildDatas(ushort fmNum, ushort size, string text) => ToBuildDatas(fmNum, Payload(size, text));
-
         public static byte[] ToBuildDatasAck(ushort fmNum) => Frame(0xB8, new[] { fmNum });
 
         public static byte[] ToBuildDatasError(ushort errorCode, ushort fmNum) => Frame(0xF8, new[] { errorCode, fmNum });
