@@ -167,12 +167,14 @@ namespace Tests
                 sender.ReceiveHandel += frames.Add;
                 sender.Open();
                 var log = BuildOrders.ToBuildSingleData(Encoding.UTF8.GetBytes("{\"fun\":\"log\",\"len\":14}\0阻值1Ω ӌs"));
-                var ack = BuildOrders.ToBuildDatasStartAck(3);
+                // The last header, B14E, comes before B649 in the header list.
+                var sent = new[] { log, BuildOrders.ToBuildDatasStartAck(3), BuildOrders.ToBuildSingleAck(), BuildOrders.ToBuildConnectAck(256) };
                 using (var peer = new FileStream(far, FileMode.Open, FileAccess.Write, FileShare.ReadWrite, 1))
                 {
-                    peer.Write(log.Concat(ack).ToArray(), 0, log.Length + ack.Length);
-                    var received = new[] { Take(frames), Take(frames) };
-                    Assert.Equal(new[] { log, ack }.Select(publicFun.byteToHexStr).OrderBy(f => f), received.OrderBy(f => f));
+                    var merged = sent.SelectMany(f => f).ToArray();
+                    peer.Write(merged, 0, merged.Length);
+                    var received = sent.Select(f => Take(frames)).ToList();
+                    Assert.Equal(sent.Select(publicFun.byteToHexStr).OrderBy(f => f), received.OrderBy(f => f));
 
                     peer.Write(log, 0, 40);
                     Thread.Sleep(300);
