@@ -24,7 +24,6 @@ namespace Common.DependencyInjection
 
         public AutofacContainerHost()
         {
-            containerBuilder = new ContainerBuilder();
             var loggerConfiguration = new LoggerConfiguration()
                      .Enrich.WithProperty("ver", "1")
                      .MinimumLevel.Verbose();
