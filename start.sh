@@ -16,6 +16,6 @@ exec unshare --net bash -c "
   trap 'kill \$(jobs -p) 2>/dev/null' EXIT
   lib=\$(stubs/Serial/serial.sh /tmp/upytool-board-tty)
   mono stubs/Board/bin/Debug/net48/Board.exe '$board_dir' --udp 48899 --serial /tmp/upytool-board-tty --search &
-  cd 002_UPyTool/bin/Debug/net48
+  cd UPyTool/bin/Debug/net48
   $run
 "

@@ -21,7 +21,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>001_Common's calls that the window does not reach, as a caller uses them.</summary>
+    /// <summary>Common's calls that the window does not reach, as a caller uses them.</summary>
     public class CommonTests
     {
         public class Option
