@@ -78,7 +78,7 @@ namespace Tests
 
         [Theory]
         [InlineData("udp", "toolStrip_ParamRestart")]
-        [InlineData("serial", "toolStripButton2")]
+        [InlineData("serial", "toolStrip_DebugRestart")]
         public void RestartSendsRebootToTheBoard(string link, string button) => Run(link, form =>
         {
             Ui.Click(Ui.Field<ToolStripButton>(form, button));
@@ -218,7 +218,7 @@ namespace Tests
             File.WriteAllText(Path.Combine(folder, "main.py"), "");
             OpenProgramFolder(form, folder);
             Check(form, "main.py");
-            Ui.Click(Ui.Field<ToolStripButton>(form, "toolStripButton1"));
+            Ui.Click(Ui.Field<ToolStripButton>(form, "toolStripBtn_DebugRun"));
             var log = Ui.Field<RichTextBox>(form, "rchtxt_DebugInfo");
             Assert.True(Ui.WaitFor(() => log.Text.Contains("error: sensor not found") && Ui.Field<bool>(form, "debugFlag")));
             return log;

@@ -232,8 +232,8 @@ namespace UPyTool
                             {
                                 jObjectNew.Add(item);
                             }
-                            jo = JsonConvert.DeserializeObject<ParamsInfo>(jObjectNew.ToString());
-                            if (jo.Noset == 1)
+                            paramsInfo = JsonConvert.DeserializeObject<ParamsInfo>(jObjectNew.ToString());
+                            if (paramsInfo.Noset == 1)
                             {
                                 infoList.Add("此参数不可配置！");
                                 txt_ParamsData.Enabled = btn_ModifyParams.Enabled = false;
@@ -242,18 +242,18 @@ namespace UPyTool
                             {
                                 // Settings with no description return an empty list and leave the
                                 // edit controls as they were.
-                                if (string.IsNullOrEmpty(jo.Disc))
+                                if (string.IsNullOrEmpty(paramsInfo.Disc))
                                 {
                                     return new List<string>();
                                 }
-                                infoList.Add(string.Format("参数描述:{0}", jo.Disc));
-                                infoList.Add(string.Format("参数类型:{0}", typeInfo(jo.Type)));
-                                infoList.Add(string.Format("参数范围:{0}", valueRange(jo.Enum, jo.Range)));
+                                infoList.Add(string.Format("参数描述:{0}", paramsInfo.Disc));
+                                infoList.Add(string.Format("参数类型:{0}", typeInfo(paramsInfo.Type)));
+                                infoList.Add(string.Format("参数范围:{0}", valueRange(paramsInfo.Enum, paramsInfo.Range)));
                                 // A step of 0 or 1 is taken to mean there is no step worth
                                 // showing, so the line is left out.
-                                if (jo.Step != 0 && jo.Step != 1)
+                                if (paramsInfo.Step != 0 && paramsInfo.Step != 1)
                                 {
-                                    infoList.Add(string.Format("递增步长:{0}", jo.Step));
+                                    infoList.Add(string.Format("递增步长:{0}", paramsInfo.Step));
                                 }
                                 txt_ParamsData.Enabled = btn_ModifyParams.Enabled = true;
                             }
@@ -322,8 +322,8 @@ namespace UPyTool
                     }
                     else
                     {
-                        jo = JsonConvert.DeserializeObject<ParamsInfo>(jObject.ToString());
-                        if (jo.Noset == 1)
+                        paramsInfo = JsonConvert.DeserializeObject<ParamsInfo>(jObject.ToString());
+                        if (paramsInfo.Noset == 1)
                         {
                             infoList.Add("此参数不可配置！");
                             txt_ParamsData.Enabled = btn_ModifyParams.Enabled = false;
@@ -332,16 +332,16 @@ namespace UPyTool
                         {
                             // This branch checks only for null, while the branch above also treats
                             // an empty description as missing.
-                            if (jo.Disc == null)
+                            if (paramsInfo.Disc == null)
                             {
                                 return new List<string>();
                             }
-                            infoList.Add(string.Format("参数描述:{0}", jo.Disc));
-                            infoList.Add(string.Format("参数类型:{0}", typeInfo(jo.Type)));
-                            infoList.Add(string.Format("参数范围:{0}", valueRange(jo.Enum, jo.Range)));
-                            if (jo.Step != 0 && jo.Step != 1)
+                            infoList.Add(string.Format("参数描述:{0}", paramsInfo.Disc));
+                            infoList.Add(string.Format("参数类型:{0}", typeInfo(paramsInfo.Type)));
+                            infoList.Add(string.Format("参数范围:{0}", valueRange(paramsInfo.Enum, paramsInfo.Range)));
+                            if (paramsInfo.Step != 0 && paramsInfo.Step != 1)
                             {
-                                infoList.Add(string.Format("递增步长:{0}", jo.Step));
+                                infoList.Add(string.Format("递增步长:{0}", paramsInfo.Step));
                             }
                             txt_ParamsData.Enabled = btn_ModifyParams.Enabled = true;
                         }

@@ -140,8 +140,8 @@ namespace UPyTool
                             case OrderResultType.Data:
                                 if (FmSum == 0)
                                 {
-                                    var GetT = InnerProtolResult<RpdaProto>.ParseInnerData(orderResult.JsonData);
-                                    paramsName = GetT.GetT.File;
+                                    var rpda = InnerProtolResult<RpdaProto>.ParseInnerData(orderResult.JsonData);
+                                    paramsName = rpda.GetT.File;
                                     // A file name of "done" ends the parameter stream, and no data
                                     // from this frame is stored.
                                     if (paramsName == "done")
@@ -162,23 +162,23 @@ namespace UPyTool
                                         // are parsed into a JObject. Other names are kept as raw
                                         // text. The update callback keeps the existing value, so a
                                         // second copy of a name does not replace the first.
-                                        if (GetT.GetT.File.Contains("_format"))
+                                        if (rpda.GetT.File.Contains("_format"))
                                         {
-                                            JObject data = (JObject)JsonConvert.DeserializeObject(new StringBuilder(GetT.data).ToString());
+                                            JObject data = (JObject)JsonConvert.DeserializeObject(rpda.data);
                                             // A null file name is stored under an empty key.
-                                            this.keyValuePairsNodeinfo.AddOrUpdate(GetT.GetT.File == null ? "" : GetT.GetT.File, data,
+                                            this.keyValuePairsNodeinfo.AddOrUpdate(rpda.GetT.File == null ? "" : rpda.GetT.File, data,
                                             (k, v) => v);
                                         }
                                         else
                                         {
-                                            diDevParamsJson.AddOrUpdate(GetT.GetT.File == null ? "" : GetT.GetT.File, new StringBuilder(GetT.data),
+                                            diDevParamsJson.AddOrUpdate(rpda.GetT.File == null ? "" : rpda.GetT.File, new StringBuilder(rpda.data),
                                             (k, v) => v);
                                         }
                                     }
                                 }
                                 else
                                 {
-                                    var GetT = InnerProtolResult<RpdaProto>.ParseInnerData(orderResult.JsonData);
+                                    var rpda = InnerProtolResult<RpdaProto>.ParseInnerData(orderResult.JsonData);
 
 
                                     BeginInvoke(new Action(() =>
@@ -192,17 +192,17 @@ namespace UPyTool
                                     // Frame numbers above FmSum are dropped.
                                     if (orderResult.fm_Sum < FmSum)
                                     {
-                                        paramsName = GetT.GetT.File;
-                                        sbDevParamsPaJson.Append(GetT.data);
+                                        paramsName = rpda.GetT.File;
+                                        sbDevParamsPaJson.Append(rpda.data);
                                     }
                                     else if (orderResult.fm_Sum == FmSum)
                                     {
-                                        sbDevParamsPaJson.Append(GetT.data);
-                                        paramsName = GetT.GetT.File;
+                                        sbDevParamsPaJson.Append(rpda.data);
+                                        paramsName = rpda.GetT.File;
                                         // The complete text is only parsed once all parts have
                                         // been appended. A "_format" file split across frames is
                                         // therefore never parsed half-received.
-                                        if (GetT.GetT.File.Contains("_format"))
+                                        if (rpda.GetT.File.Contains("_format"))
                                         {
                                             JObject data = (JObject)JsonConvert.DeserializeObject(sbDevParamsPaJson.ToString());
                                             this.keyValuePairsNodeinfo.AddOrUpdate(paramsName, data, (k, v) => v);

@@ -170,29 +170,29 @@ namespace UPyTool
                 var format=true;
                 // Types 0 and 3 skip the numeric pattern check. The pattern accepts an optional
                 // leading sign, digits and an optional fraction, such as "-12" or "3.5".
-                if (jo.Type != 3 && jo.Type != 0)
+                if (paramsInfo.Type != 3 && paramsInfo.Type != 0)
                 {
                     if (!new Regex("((^[+-][0-9]*)|(^[0-9][0-9]*))((\\.\\d+)|(\\d*))$").IsMatch(modifyStr))
                     {
                         format = false;
                     }
                 }
-                if(jo.Enum == 1)
+                if(paramsInfo.Enum == 1)
                 {
                     // Enum values are matched by their string form, so "1" matches a range entry
                     // of 1 but not "1.0".
-                    if (!jo.Range.Cast<object>().ToList().Exists(tx => tx.ToString() == modifyStr))
+                    if (!paramsInfo.Range.ToList().Exists(tx => tx.ToString() == modifyStr))
                     {
                         format = false;
                     }
                 }
-                else if(jo.Enum == 0)
+                else if(paramsInfo.Enum == 0)
                 {
-                    if (jo.Type==3)
+                    if (paramsInfo.Type==3)
                     {
                         // For type 3, Range[0] and Range[1] are inclusive length bounds. With
                         // Range [1,8], values of 1 to 8 characters pass.
-                        if (modifyStr.Length > int.Parse(jo.Range[1].ToString()) || modifyStr.Length < int.Parse(jo.Range[0].ToString()))
+                        if (modifyStr.Length > int.Parse(paramsInfo.Range[1].ToString()) || modifyStr.Length < int.Parse(paramsInfo.Range[0].ToString()))
                         {
                             format = false;
                         }
@@ -203,11 +203,11 @@ namespace UPyTool
                         // Range[0]. With Range [0,100] and Step 5, 35 passes and 37 fails, and so
                         // does 35.5. A Step of 0 sets no grid.
                         if (!decimal.TryParse(modifyStr, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out decimal value)
-                            || value > int.Parse(jo.Range[1].ToString()) || value < int.Parse(jo.Range[0].ToString()))
+                            || value > int.Parse(paramsInfo.Range[1].ToString()) || value < int.Parse(paramsInfo.Range[0].ToString()))
                         {
                             format = false;
                         }
-                        else if (jo.Step != 0 && (value - int.Parse(jo.Range[0].ToString())) % jo.Step != 0)
+                        else if (paramsInfo.Step != 0 && (value - int.Parse(paramsInfo.Range[0].ToString())) % paramsInfo.Step != 0)
                         {
                             format = false;
                         }
@@ -328,8 +328,8 @@ namespace UPyTool
             txt_ParamsInfo.Clear();
             // Enum -1 matches neither the 0 nor the 1 branch in the modify handler, so a cleared
             // state applies no range rule.
-            jo=new UPyTool.Models.ParamsInfo();
-            jo.Enum = -1;
+            paramsInfo=new ParamsInfo();
+            paramsInfo.Enum = -1;
         }
         private void UIinit()
         {
@@ -567,7 +567,7 @@ namespace UPyTool
             }
         }
 
-        private async void toolStripButton1_Click(object sender, EventArgs e)
+        private async void toolStripBtn_DebugRun_Click(object sender, EventArgs e)
         {
             try
             {

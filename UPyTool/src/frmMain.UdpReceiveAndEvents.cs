@@ -97,8 +97,7 @@ namespace UPyTool
                         // are kept as raw text until "done".
                         if (info.GetT.File.Contains("_format"))
                         {
-                            dynamic jobject = JsonConvert.DeserializeObject(new StringBuilder(info.data).ToString());
-                            var jtemp = (JObject)jobject;
+                            var jtemp = (JObject)JsonConvert.DeserializeObject(info.data);
                             // When a file name arrives twice, the update delegate returns the old
                             // value, so the first copy is kept and later ones are thrown away.
                             keyValuePairsNodeinfo.AddOrUpdate(info.GetT.File, jtemp, (k, v) =>
@@ -198,8 +197,7 @@ namespace UPyTool
                             paramsName = info.GetT.File;
                             if (info.GetT.File.Contains("_format"))
                             {
-                                dynamic jParAAA = JsonConvert.DeserializeObject(sbDevParamsPaJson.ToString());
-                                var jtemp = (JObject)jParAAA;
+                                var jtemp = (JObject)JsonConvert.DeserializeObject(sbDevParamsPaJson.ToString());
                                 keyValuePairsNodeinfo.AddOrUpdate(paramsName, jtemp, (k, v) =>
                                 {
                                     return v;

@@ -60,7 +60,7 @@ namespace UPyTool
         private ConcurrentDictionary<string, JObject> keyValuePairsNodeinfo = new ConcurrentDictionary<string, JObject>();
         private string paramsFilePath = "";
         private string pyFilePath = "";
-        private ParamsInfo jo = new ParamsInfo();
+        private ParamsInfo paramsInfo = new ParamsInfo();
         private List<orderObject> lisSendOrder = new List<orderObject>();
         private ushort talkLength = 1024;
         private string fwPath = "";
@@ -136,7 +136,7 @@ namespace UPyTool
         private ToolStripButton toolStrip_DownFw;
         private ToolStripSeparator toolStripSeparator2;
         private ToolStripButton toolStripBtn_DebugStart;
-        private ToolStripButton toolStripButton1;
+        private ToolStripButton toolStripBtn_DebugRun;
         private ToolStripButton toolStripBtn_DebugStop;
         private ContextMenuStrip contextMenu_RichMenu;
         private ToolStripMenuItem 清除ToolStripMenuItem;
@@ -153,7 +153,7 @@ namespace UPyTool
         private ToolTip toolTip1;
         private ToolStripSeparator toolStripSeparator6;
         private ToolStripButton toolStrip_ParamRestart;
-        private ToolStripButton toolStripButton2;
+        private ToolStripButton toolStrip_DebugRestart;
         private ToolStripButton toolStrip_OpenFlie;
         #endregion
 
