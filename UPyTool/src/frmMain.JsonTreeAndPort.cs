@@ -137,11 +137,11 @@ namespace UPyTool
         private List<string> highParentNode(TreeNode currentNode)
         {
             List<string> levelList = new List<string>();
-            TreeNode ttn = currentNode;
-            while (ttn != null)
+            TreeNode node = currentNode;
+            while (node != null)
             {
-                levelList.Add(ttn.Text);
-                ttn = ttn.Parent;
+                levelList.Add(node.Text);
+                node = node.Parent;
             }
             return levelList;
         }

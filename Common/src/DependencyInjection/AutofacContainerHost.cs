@@ -88,14 +88,8 @@ namespace Common.DependencyInjection
             // A builder builds once, so each Build gets a new one with every registration made so far.
             containerBuilder = new ContainerBuilder();
             registrations.ForEach(action => action(containerBuilder));
-            var tempContainer = containerBuilder.Build();
-            if (container != null)
-            {
-                // The previous container is dropped without being disposed.
-                container = null;
-            }
-            container = new InternalContainer(tempContainer);
-            tempContainer = null;
+            // The previous container is dropped without being disposed.
+            container = new InternalContainer(containerBuilder.Build());
 
             _ = container.Resolve<Abstracts.Configurations.IConfigHelper>();
         }

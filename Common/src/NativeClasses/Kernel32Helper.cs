@@ -4,9 +4,6 @@ using System.Text;
 
 namespace Common.NativeClasses
 {
-    using System;
-    using System.Text;
-
     /// <summary>
     /// Thin public wrappers over kernel32 and user32 imports. The extern declarations stay private
     /// inside the nested class.

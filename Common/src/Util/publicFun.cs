@@ -83,33 +83,32 @@ namespace Common.Util
         /// </summary>
         public static string CRCCalc(string data)
         {
-            byte[] byte_1 = strToToHexByte(data);
+            byte[] bytes = strToToHexByte(data);
 
-            int num = 65535;
-            int Length = byte_1.Length;
-            for (int i = 0; i < Length; i++)
+            int crc = 65535;
+            for (int i = 0; i < bytes.Length; i++)
             {
 
-                num ^= byte_1[i];
+                crc ^= bytes[i];
                 for (byte b = 0; b < 8; b++)
                 {
-                    int num2 = num & 1;
-                    num >>= 1;
+                    int lowBit = crc & 1;
+                    crc >>= 1;
                     // Clears the top bit after the shift, so the value stays within 15 bits before
                     // the XOR.
-                    num &= 0x7FFF;
-                    if (num2 == 1)
+                    crc &= 0x7FFF;
+                    if (lowBit == 1)
                     {
-                        num ^= 0xA001;
+                        crc ^= 0xA001;
                     }
-                    num &= 0xFFFF;
+                    crc &= 0xFFFF;
                 }
             }
             // Returns the low byte first, then the high byte, each as two uppercase digits. 0x4B37
             // gives "37 4B".
             string[] array = new string[2];
-            array[1] = Convert.ToString((byte)((num >> 8) & 0xFF), 16);
-            array[0] = Convert.ToString((byte)(num & 0xFF), 16);
+            array[1] = Convert.ToString((byte)((crc >> 8) & 0xFF), 16);
+            array[0] = Convert.ToString((byte)(crc & 0xFF), 16);
             if (array[1].Length == 1)
             {
                 array[1] = "0" + array[1];
@@ -171,8 +170,7 @@ namespace Common.Util
             StringBuilder strbuilder = new StringBuilder();
             try
             {
-                var bytes = strASCII;
-                foreach (var item in bytes)
+                foreach (var item in strASCII)
                 {
                     strbuilder.Append(string.Format("{0:X2}", Convert.ToInt32(item)));
                     strbuilder.Append(separator ?? string.Empty);
@@ -258,7 +256,6 @@ namespace Common.Util
         /// <returns></returns>
         public static byte[] subBytes(byte[] src, int begin, int count)
         {
-            byte[] bs = new byte[count];
             // Returns a new array. A begin past the end, or a count past the end, gives a shorter
             // or empty array, with no exception.
             return src.Skip(begin).Take(count).ToArray();
@@ -275,9 +272,9 @@ namespace Common.Util
         public static string[] DelRepeatData(string[] array)
         {
             // Keeps each value once, in order of first appearance.
-            var tt = (from p in array
+            var groups = (from p in array
                       group p by p).ToArray();
-            return (from p in tt
+            return (from p in groups
                     select p.Key).ToArray<string>();
         }
 
