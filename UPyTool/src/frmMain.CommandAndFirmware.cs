@@ -244,14 +244,14 @@ namespace UPyTool
             }
             catch (TaskCanceledException ex)
             {
-                logger.Error(string.Format("btn_Send_Click:"), ex, "DefaultError");
+                logger.Error("btn_Send_Click:", ex, "DefaultError");
                 NetCommFlag = false;
 
                 OnStatus("", "网络通讯超时！");
             }
             catch (Exception ex)
             {
-                logger.Error(string.Format("btn_Send_Click:"), ex, "DefaultError");
+                logger.Error("btn_Send_Click:", ex, "DefaultError");
                 NetCommFlag = false;
             }
         }
@@ -482,13 +482,13 @@ namespace UPyTool
             }
             catch (TaskCanceledException ex)
             {
-                logger.Error(string.Format("toolStrip_DownFw_Click:"), ex, "DefaultError");
+                logger.Error("toolStrip_DownFw_Click:", ex, "DefaultError");
                 NetCommFlag = false;
                 OnStatus("", "网络通讯超时！");
             }
             catch (Exception ex)
             {
-                logger.Error(string.Format("toolStrip_DownFw_Click:"), ex, "DefaultError");
+                logger.Error("toolStrip_DownFw_Click:", ex, "DefaultError");
                 NetCommFlag = false;
             }
         }

@@ -33,27 +33,27 @@ namespace UPyTool
         private void StartTimeoutWaitingParams()
         {
             this.timer_Timeout.Enabled = true;
-            this.logger.Information($"串口通讯等待参数返回开启timer", "DefaultInformation");
+            this.logger.Information("串口通讯等待参数返回开启timer", "DefaultInformation");
         }
         private void StopTimeoutSingleFrame()
         {
             this.timer_Timeout.Enabled = false;
-            this.logger.Information($"串口收到单帧数据关闭timer", "DefaultInformation");
+            this.logger.Information("串口收到单帧数据关闭timer", "DefaultInformation");
         }
         private void StopTimeoutMultiFrame()
         {
             this.timer_Timeout.Enabled = false;
-            this.logger.Information($"串口收到多帧数据关闭timer", "DefaultInformation");
+            this.logger.Information("串口收到多帧数据关闭timer", "DefaultInformation");
         }
         private void StartTimeoutMultiFrameAck()
         {
             this.timer_Timeout.Enabled = true;
-            this.logger.Information($"串口多帧发送确认帧开启timer", "DefaultInformation");
+            this.logger.Information("串口多帧发送确认帧开启timer", "DefaultInformation");
         }
         private void StartTimeoutSingleFrameAck()
         {
             this.timer_Timeout.Enabled = true;
-            this.logger.Information($"串口单帧发送确认帧开启timer", "DefaultInformation");
+            this.logger.Information("串口单帧发送确认帧开启timer", "DefaultInformation");
         }
         /// <summary>
         /// Every UILogger method writes to the file log. Only the colored and TX variants also
@@ -71,11 +71,11 @@ namespace UPyTool
 
             public void Tx(string content, int length)
             {
-                this.logger.Information($"{content}", "DefaultInformation");
+                this.logger.Information(content, "DefaultInformation");
             }
             public void Rx(string content, int length)
             {
-                this.logger.Information($"{content}", "DefaultInformation");
+                this.logger.Information(content, "DefaultInformation");
             }
             /// <summary>
             /// The hex content argument is accepted but not written anywhere.
@@ -86,45 +86,45 @@ namespace UPyTool
             }
             public void Other(string content, int length)
             {
-                this.logger.Information($"{content}", "DefaultInformation");
+                this.logger.Information(content, "DefaultInformation");
             }
             public void Log(string content, int length)
             {
-                this.logger.Information($"{content}", "DefaultInformation");
+                this.logger.Information(content, "DefaultInformation");
             }
             public void RedLog(string content, int length)
             {
-                this.logger.Information($"{content}", "DefaultInformation");
+                this.logger.Information(content, "DefaultInformation");
 
                 this.mainForm.OnTracing(LogEventArgs.BuildRedLog(content, length));
             }
             public void YellowLog(string content, int length)
             {
-                this.logger.Information($"{content}", "DefaultInformation");
+                this.logger.Information(content, "DefaultInformation");
 
                 this.mainForm.OnTracing(LogEventArgs.BuildYellowLog(content, length));
             }
             public void PurpleLog(string content, int length)
             {
-                this.logger.Information($"{content}", "DefaultInformation");
+                this.logger.Information(content, "DefaultInformation");
 
                 this.mainForm.OnTracing(LogEventArgs.BuildPurpleLog(content, length));
             }
             public void DarkGreenLog(string content, int length)
             {
-                this.logger.Information($"{content}", "DefaultInformation");
+                this.logger.Information(content, "DefaultInformation");
 
                 this.mainForm.OnTracing(LogEventArgs.BuildDarkGreenLog(content, length));
             }
             public void OtherLog(string content, int length)
             {
-                this.logger.Information($"{content}", "DefaultInformation");
+                this.logger.Information(content, "DefaultInformation");
 
                 this.mainForm.OnTracing(LogEventArgs.BuildOtherLog(content, length));
             }
             public void TX(string content, int length)
             {
-                this.logger.Information($"{content}", "DefaultInformation");
+                this.logger.Information(content, "DefaultInformation");
 
                 this.mainForm.OnTracing(LogEventArgs.BuildTX(content, length));
             }
@@ -140,7 +140,7 @@ namespace UPyTool
                 if (lisTreeView.Count == 0)
                 {
                     MessageBox.Show("请将参数读取到树状图中！");
-                    this.logger.Warning($"请将参数读取到树状图中！");
+                    this.logger.Warning("请将参数读取到树状图中！");
                 }
                 else
                 {
@@ -161,7 +161,7 @@ namespace UPyTool
                         OrderResult ret = OrderResult.parseOrderResult(buffer);
                         if (ret.Type == OrderResultType.OK)
                         {
-                            logger.Information($"上下位机连接成功！");
+                            logger.Information("上下位机连接成功！");
                             OnStatus("", "上下位机连接成功！");
                             // The device's connect reply sets the frame size used for every later
                             // frame in this download.
@@ -269,8 +269,8 @@ namespace UPyTool
                         }
                         else if (ret.Type == OrderResultType.ERR)
                         {
-                            logger.Information($"下载到设备：上下位机连接失败！");
-                            OnStatus("", $"下载到设备：上下位机连接失败");
+                            logger.Information("下载到设备：上下位机连接失败！");
+                            OnStatus("", "下载到设备：上下位机连接失败");
                             NetCommFlag = false;
                         }
                         // The flag is cleared on every path that passes the connect step, whether
@@ -307,13 +307,13 @@ namespace UPyTool
             }
             catch (TaskCanceledException exc)
             {
-                this.logger.Error($"toolStripBtn_ParamDowload_Click:", exc);
+                this.logger.Error("toolStripBtn_ParamDowload_Click:", exc);
                 NetCommFlag = false;
                 OnStatus("", "网络通讯超时！");
             }
             catch (Exception exc)
             {
-                this.logger.Error($"toolStripBtn_ParamDowload_Click:", exc);
+                this.logger.Error("toolStripBtn_ParamDowload_Click:", exc);
                 NetCommFlag = false;
             }
         }
@@ -342,7 +342,7 @@ namespace UPyTool
                     OrderResult ret = OrderResult.parseOrderResult(buffer);
                     if (ret.Type == OrderResultType.OK)
                     {
-                        logger.Information($"上下位机连接成功！");
+                        logger.Information("上下位机连接成功！");
                         OnStatus("", "上下位机连接成功");
                         talkLength = ret.DataLength;
                         //需要下载到设备的文件逐个打包发送
@@ -438,7 +438,7 @@ namespace UPyTool
                                             }
                                             else if (start.Type == OrderResultType.ERR)
                                             {
-                                                OnStatus("", $"下载到设备：向设备下载文件失败");
+                                                OnStatus("", "下载到设备：向设备下载文件失败");
                                             }
                                         }
                                         infoBuffer = null;
@@ -454,8 +454,8 @@ namespace UPyTool
                     }
                     else if (ret.Type == OrderResultType.ERR)
                     {
-                        logger.Information($"下载选中文件到设备：上下位机连接失败！");
-                        OnStatus("", $"下载选中文件到设备：上下位机连接失败");
+                        logger.Information("下载选中文件到设备：上下位机连接失败！");
+                        OnStatus("", "下载选中文件到设备：上下位机连接失败");
                         NetCommFlag = false;
                     }
                     NetCommFlag = false;
@@ -484,13 +484,13 @@ namespace UPyTool
             }
             catch (TaskCanceledException exc)
             {
-                this.logger.Error($"toolStripBtn_DebugDownload_Click:", exc);
+                this.logger.Error("toolStripBtn_DebugDownload_Click:", exc);
                 NetCommFlag = false;
                 OnStatus("", "网络通讯超时！");
             }
             catch (Exception exc)
             {
-                this.logger.Error($"toolStripBtn_DebugDownload_Click:", exc);
+                this.logger.Error("toolStripBtn_DebugDownload_Click:", exc);
                 NetCommFlag = false;
             }
         }

@@ -556,13 +556,13 @@ namespace UPyTool
             }
             catch (TaskCanceledException ex)
             {
-                logger.Error($"toolStripBtn_DebugStart_Click:", ex, "DefaultError");
+                logger.Error("toolStripBtn_DebugStart_Click:", ex, "DefaultError");
                 NetCommFlag = false;
                 OnStatus("", "网络通讯超时！");
             }
             catch (Exception ex)
             {
-                logger.Error($"toolStripBtn_DebugStart_Click:", ex, "DefaultError");
+                logger.Error("toolStripBtn_DebugStart_Click:", ex, "DefaultError");
                 NetCommFlag = false;
             }
         }
@@ -660,13 +660,13 @@ namespace UPyTool
             }
             catch (TaskCanceledException ex)
             {
-                logger.Error($"toolStripBtn_DebugStart_Click:", ex, "DefaultError");
+                logger.Error("toolStripBtn_DebugStart_Click:", ex, "DefaultError");
                 NetCommFlag = false;
                 OnStatus("", "网络通讯超时！");
             }
             catch (Exception ex)
             {
-                logger.Error($"toolStripBtn_DebugStart_Click:", ex, "DefaultError");
+                logger.Error("toolStripBtn_DebugStart_Click:", ex, "DefaultError");
                 NetCommFlag = false;
             }
         }
@@ -759,13 +759,13 @@ namespace UPyTool
             }
             catch (TaskCanceledException ex)
             {
-                logger.Error($"toolStripBtn_DebugStop_Click:", ex, "DefaultError");
+                logger.Error("toolStripBtn_DebugStop_Click:", ex, "DefaultError");
                 NetCommFlag = false;
                 OnStatus("", "网络通讯超时！");
             }
             catch (Exception ex)
             {
-                logger.Error($"toolStripBtn_DebugStop_Click:", ex, "DefaultError");
+                logger.Error("toolStripBtn_DebugStop_Click:", ex, "DefaultError");
                 NetCommFlag = false;
             }
         }

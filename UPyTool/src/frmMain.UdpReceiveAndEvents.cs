@@ -686,13 +686,13 @@ namespace UPyTool
             }
             catch (TaskCanceledException ex)
             {
-                logger.Error(string.Format("toolStrip_ParamRestart_Click:"), ex);
+                logger.Error("toolStrip_ParamRestart_Click:", ex);
                 NetCommFlag = false;
                 OnStatus("", "网络通讯超时！");
             }
             catch (Exception ex)
             {
-                logger.Error(string.Format("toolStrip_ParamRestart_Click:"), ex);
+                logger.Error("toolStrip_ParamRestart_Click:", ex);
                 NetCommFlag = false;
             }
         }

@@ -279,7 +279,7 @@ namespace UPyTool
                     UIinit();
                     ClosePort();
                     CommandSender.Instance = null;
-                    logger.Information($"btn_OpenSP_Click:Serial Port is Closed!", "DefaultInformation");
+                    logger.Information("btn_OpenSP_Click:Serial Port is Closed!", "DefaultInformation");
                 }
             }
             catch (Exception ex)
@@ -741,14 +741,14 @@ namespace UPyTool
             }
             catch (TaskCanceledException ex)
             {
-                this.logger.Error($"toolStripBtn_ParamDevData_Click:", ex, "DefaultError");
+                this.logger.Error("toolStripBtn_ParamDevData_Click:", ex, "DefaultError");
                 NetCommFlag = false;
                 this.getDeviceParamsFlag = false;
                 OnStatus("", "网络通讯超时！");
             }
             catch (Exception ex)
             {
-                this.logger.Error($"toolStripBtn_ParamDevData_Click:", ex, "DefaultError");
+                this.logger.Error("toolStripBtn_ParamDevData_Click:", ex, "DefaultError");
                 NetCommFlag = false;
             }
         }
@@ -938,7 +938,7 @@ namespace UPyTool
             }
             catch (Exception ex)
             {
-                this.logger.Error($"toolStripBtn_ParamDowload_Click:", ex, "DefaultError");
+                this.logger.Error("toolStripBtn_ParamDowload_Click:", ex, "DefaultError");
                 NetCommFlag = false;
             }
         }

@@ -205,7 +205,7 @@ namespace Common.Configurations
             public async Task SetOption(JObject option)
             {
                 if (option == null)
-                    throw new Exception($"option can not be null!");
+                    throw new Exception("option can not be null!");
                 await Task.Run(() => { File.WriteAllText(filePath, JsonConvert.SerializeObject(option), encoding); });
                 loadTask = Task.Run(LoadConfigAsync);
             }

@@ -119,7 +119,7 @@ namespace Common.Location
             }
             catch (Exception e)
             {
-                logger.Error($"ChangeLocation:", e);
+                logger.Error("ChangeLocation:", e);
             }
 
         }

@@ -43,7 +43,7 @@ namespace UPyTool.Internals
               .MinimumLevel.Verbose()
               .Filter.ByIncludingOnly(p => VA_TransFilters.Contains((p.Properties["group"] as Serilog.Events.ScalarValue)?.Value))
               .WriteTo.File(
-                  Path.Combine("logs", $"VA_Trans.log"),
+                  Path.Combine("logs", "VA_Trans.log"),
                   fileSizeLimitBytes: 3145728,
                   // 记录一条消息的模板
                   outputTemplate: LOG_TEMPLATE,
@@ -58,7 +58,7 @@ namespace UPyTool.Internals
                     .MinimumLevel.Verbose()
                     .Filter.ByIncludingOnly(p => VS_TransFilters.Contains((p.Properties["group"] as Serilog.Events.ScalarValue)?.Value))
                     .WriteTo.File(
-                        Path.Combine("logs", $"VP_Trans.log"),
+                        Path.Combine("logs", "VP_Trans.log"),
                         fileSizeLimitBytes: 3145728,
                         // 记录一条消息的模板
                         outputTemplate: LOG_TEMPLATE,

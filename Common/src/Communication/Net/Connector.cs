@@ -82,7 +82,7 @@ namespace Common.Communication.Net
                     {
                         // Receive and handler exceptions are caught so that a socket error or one
                         // faulty subscriber cannot end the receive loop.
-                        this.logger.Error($"fire UdpRecvEvent failed!", ex, LOG_GROUP);
+                        this.logger.Error("fire UdpRecvEvent failed!", ex, LOG_GROUP);
                     }
                     finally
                     {
