@@ -37,10 +37,10 @@ namespace UPyTool
                         sendOrder = sendOrder.Replace("\r", "").Replace("\r", "");
                         sendOrder += "\r\n";
                         byte[] sendLst = System.Text.Encoding.UTF8.GetBytes(sendOrder);
-                        CmdProtol fwd = new CmdProtol() { Fun = "cmd", Len = sendLst.Length };
+                        CmdProtol cmdProto = new CmdProtol() { Fun = "cmd", Len = sendLst.Length };
                         // The NUL ends the JSON header, so the device can tell the header apart
                         // from the command bytes that follow.
-                        string jsondata = JsonConvert.SerializeObject(fwd) + "\0";
+                        string jsondata = JsonConvert.SerializeObject(cmdProto) + "\0";
                         // The button captions hold the link state. "断开" means UDP is listening,
                         // and "关闭" on the serial button means the port is open.
                         if (btnListen.Text == "断开")
@@ -99,8 +99,8 @@ namespace UPyTool
 
                                 byte[] sendLst = System.Text.Encoding.UTF8.GetBytes(sendOrder);
 
-                                CmdProtol fwd = new CmdProtol() { Fun = "cmd", Len = sendLst.Length };
-                                string jsondata = JsonConvert.SerializeObject(fwd) + "\0";
+                                CmdProtol cmdProto = new CmdProtol() { Fun = "cmd", Len = sendLst.Length };
+                                string jsondata = JsonConvert.SerializeObject(cmdProto) + "\0";
 
                                 // If the header and the whole command fit in one packet, the
                                 // command goes as a single-data order and no start/stop framing is
@@ -126,7 +126,7 @@ namespace UPyTool
                                     // Each frame repeats the same JSON header, so only the rest of
                                     // talkLength is left for payload. For example, talkLength 1024
                                     // with a 24-character header leaves 1000 bytes per frame.
-                                    ushort dataLen = (ushort)(this.talkLength - (ushort)jsondata.Length);
+                                    ushort dataLen = (ushort)(this.talkLength - jsondata.Length);
                                     // This is the frame count announced to the device before any
                                     // data is sent. For example, 2500 bytes at 1000 per frame
                                     // gives 3 frames, and 2000 bytes 2.
@@ -349,7 +349,7 @@ namespace UPyTool
 
                                 // Each frame repeats the header, which carries the file name and
                                 // total length, so only the rest of talkLength carries file bytes.
-                                ushort dataLen = (ushort)(this.talkLength - (ushort)jsondata.Length);
+                                ushort dataLen = (ushort)(this.talkLength - jsondata.Length);
                                 // The same count as for commands: total bytes divided by the
                                 // payload per frame, rounded up.
                                 ushort Fm_sum = (ushort)((sendLst.Length + dataLen - 1) / dataLen);
@@ -388,9 +388,9 @@ namespace UPyTool
                                             if (index == Fm_sum - 1)
                                             {
 
-                                                string dm = fwName + "下载到设备成功";
-                                                logger.Information(dm, "DefaultInformation");
-                                                OnStatus("", dm);
+                                                string msg = fwName + "下载到设备成功";
+                                                logger.Information(msg, "DefaultInformation");
+                                                OnStatus("", msg);
                                             }
                                         }
                                         else if (orderResult.Type == OrderResultType.ERR)

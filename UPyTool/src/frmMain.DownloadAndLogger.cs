@@ -204,7 +204,7 @@ namespace UPyTool
                                 {//协议和文件内容分开打包
                                     // Every frame repeats the full "spd" header, so each frame can
                                     // only hold talkLength minus the header length of file data.
-                                    ushort nlen = (ushort)(talkLength - (ushort)infoProtoBuffer.Length);
+                                    ushort nlen = (ushort)(talkLength - infoProtoBuffer.Length);
                                     // Frame count is the payload length divided by the room left
                                     // after the header, rounded up. For example, with talkLength
                                     // 1024 and a 100-byte header, nlen is 924, and a 2000-byte
@@ -346,7 +346,7 @@ namespace UPyTool
                         OnStatus("", "上下位机连接成功");
                         talkLength = ret.DataLength;
                         //需要下载到设备的文件逐个打包发送
-                        var path = Path.Combine(pyFilePath, @"");
+                        var path = pyFilePath;
                         if (Directory.Exists(path))
                         {
                             List<PyFileInfo> pApp = new List<PyFileInfo>();
@@ -395,7 +395,7 @@ namespace UPyTool
                                         }
                                         else
                                         {//协议和文件内容分开打包
-                                            ushort nlen = (ushort)(talkLength - (ushort)infoProtoBuffer.Length);
+                                            ushort nlen = (ushort)(talkLength - infoProtoBuffer.Length);
                                             // Split the same way as the parameter download. For
                                             // example, a 5000-byte script with a 124-byte header
                                             // and talkLength 1024 has nlen 900 and 6 frames, the

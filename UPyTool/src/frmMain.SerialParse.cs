@@ -286,7 +286,7 @@ namespace UPyTool
                                             // Example: with talkLength 256, a 56-byte header and a
                                             // 450-byte body, fmLength is 200. That gives 3 frames
                                             // of 200, 200 and 50 bytes, and a 400-byte body 2.
-                                            ushort fmLength = (ushort)(talkLength - (ushort)spdbuf.Length);
+                                            ushort fmLength = (ushort)(talkLength - spdbuf.Length);
                                             ushort fmsum = (ushort)((buf.Length + fmLength - 1) / fmLength);
                                             FmSum = fmsum;
                                             // The start frame announcing fmsum is queued before
@@ -300,15 +300,11 @@ namespace UPyTool
                                                 // parts are exactly fmLength bytes.
                                                 if (i == fmsum - 1)
                                                 {
-                                                    var buffSpan = buf.AsSpan<byte>();
-                                                    buffSpan = buffSpan.Slice(i * fmLength);
-                                                    byteData = buffSpan.ToArray();
+                                                    byteData = buf.AsSpan().Slice(i * fmLength).ToArray();
                                                 }
                                                 else
                                                 {
-                                                    var buffSpan = buf.AsSpan<byte>();
-                                                    buffSpan = buffSpan.Slice(i * fmLength, fmLength);
-                                                    byteData = buffSpan.ToArray();
+                                                    byteData = buf.AsSpan().Slice(i * fmLength, fmLength).ToArray();
                                                 }
                                                 var buffNew = new byte[spdbuf.Length + byteData.Length];
                                                 Array.Copy(spdbuf, 0, buffNew, 0, spdbuf.Length);
@@ -373,10 +369,9 @@ namespace UPyTool
                                     OnStatus("", "上下位机连接成功！");
                                     talkLength = orderResult.DataLength;
 
-                                    // Combining with an empty string leaves pyFilePath unchanged.
                                     // If the folder is missing, the method returns without
                                     // touching the order's status.
-                                    var PyTargetFilePath = Path.Combine(pyFilePath, "");
+                                    var PyTargetFilePath = pyFilePath;
                                     if (!Directory.Exists(PyTargetFilePath))
                                     {
                                         return;
@@ -414,7 +409,7 @@ namespace UPyTool
                                                     var pydbuf = Encoding.UTF8.GetBytes(pydnewLineStr);
                                                     if (talkLength < pydbuf.Length + buf.Length)
                                                     {
-                                                        ushort fmLength = (ushort)(talkLength - (ushort)pydbuf.Length);
+                                                        ushort fmLength = (ushort)(talkLength - pydbuf.Length);
                                                         ushort fmsum = (ushort)((buf.Length + fmLength - 1) / fmLength);
                                                         FmSum = fmsum;
                                                         lisSendOrder.Add(new orderObject(BuildOrders.ToBuildDatasStart(fmsum), 3, orderStatus.osUnExcuted, orderType.DowmPyToDev));
@@ -423,16 +418,12 @@ namespace UPyTool
                                                             byte[] byteData;
                                                             if (i == fmsum - 1)
                                                             {
-                                                                var buffSpan = buf.AsSpan<byte>();
-                                                                buffSpan = buffSpan.Slice(i * fmLength);
-                                                                byteData = buffSpan.ToArray();
+                                                                byteData = buf.AsSpan().Slice(i * fmLength).ToArray();
 
                                                             }
                                                             else
                                                             {
-                                                                var buffSpan = buf.AsSpan<byte>();
-                                                                buffSpan = buffSpan.Slice(i * fmLength, fmLength);
-                                                                byteData = buffSpan.ToArray();
+                                                                byteData = buf.AsSpan().Slice(i * fmLength, fmLength).ToArray();
                                                             }
                                                             var buffNew = new byte[pydbuf.Length + byteData.Length];
                                                             Array.Copy(pydbuf, 0, buffNew, 0, pydbuf.Length);
@@ -503,21 +494,21 @@ namespace UPyTool
                                     using (var fileData = File.OpenRead(fwPath))
                                     {
                                         var buf = new BinaryReader(fileData).ReadBytes((int)fileData.Length);
-                                        var sendPyd = new FwdProto()
+                                        var sendFwd = new FwdProto()
                                         {
                                             Fun = "fwd",
                                             Len = buf.Length,
                                             File = fwName
                                         };
-                                        var pydStr = JsonConvert.SerializeObject(sendPyd);
-                                        var pydnewLineStr = pydStr + "\0";//fwd json写入文件之前需要加上一个newline '\0'
-                                        var pydbuf = Encoding.UTF8.GetBytes(pydnewLineStr);
-                                        if (talkLength < pydbuf.Length + buf.Length)
+                                        var fwdStr = JsonConvert.SerializeObject(sendFwd);
+                                        var fwdnewLineStr = fwdStr + "\0";//fwd json写入文件之前需要加上一个newline '\0'
+                                        var fwdbuf = Encoding.UTF8.GetBytes(fwdnewLineStr);
+                                        if (talkLength < fwdbuf.Length + buf.Length)
                                         {
                                             // This uses the same split rule as the other
                                             // transfers: talkLength less the fwd header length is
                                             // the payload available in each frame.
-                                            ushort fmLength = (ushort)(talkLength - (ushort)pydbuf.Length);
+                                            ushort fmLength = (ushort)(talkLength - fwdbuf.Length);
                                             ushort fmsum = (ushort)((buf.Length + fmLength - 1) / fmLength);
                                             FmSum = fmsum;
                                             lisSendOrder.Add(new orderObject(BuildOrders.ToBuildDatasStart(fmsum), 3, orderStatus.osUnExcuted, orderType.DownFwToDev));
@@ -526,27 +517,23 @@ namespace UPyTool
                                                 byte[] byteData;
                                                 if (i == fmsum - 1)
                                                 {
-                                                    var buffSpan = buf.AsSpan<byte>();
-                                                    buffSpan = buffSpan.Slice(i * fmLength);
-                                                    byteData = buffSpan.ToArray();
+                                                    byteData = buf.AsSpan().Slice(i * fmLength).ToArray();
                                                 }
                                                 else
                                                 {
-                                                    var buffSpan = buf.AsSpan<byte>();
-                                                    buffSpan = buffSpan.Slice(i * fmLength, fmLength);
-                                                    byteData = buffSpan.ToArray();
+                                                    byteData = buf.AsSpan().Slice(i * fmLength, fmLength).ToArray();
                                                 }
-                                                var buffNew = new byte[pydbuf.Length + byteData.Length];
-                                                Array.Copy(pydbuf, 0, buffNew, 0, pydbuf.Length);
-                                                Array.Copy(byteData, 0, buffNew, pydbuf.Length, byteData.Length);
+                                                var buffNew = new byte[fwdbuf.Length + byteData.Length];
+                                                Array.Copy(fwdbuf, 0, buffNew, 0, fwdbuf.Length);
+                                                Array.Copy(byteData, 0, buffNew, fwdbuf.Length, byteData.Length);
                                                 lisSendOrder.Add(new orderObject(BuildOrders.ToBuildDatas((ushort)(i + 1), buffNew), 3, orderStatus.osUnExcuted, orderType.DownFwToDev));
                                             }
                                         }
                                         else
                                         {
-                                            var buffNew = new byte[pydbuf.Length + buf.Length];
-                                            Array.Copy(pydbuf, 0, buffNew, 0, pydbuf.Length);
-                                            Array.Copy(buf, 0, buffNew, pydbuf.Length, buf.Length);
+                                            var buffNew = new byte[fwdbuf.Length + buf.Length];
+                                            Array.Copy(fwdbuf, 0, buffNew, 0, fwdbuf.Length);
+                                            Array.Copy(buf, 0, buffNew, fwdbuf.Length, buf.Length);
                                             lisSendOrder.Add(new orderObject(BuildOrders.ToBuildSingleData(buffNew), 3, orderStatus.osUnExcuted, orderType.DownFwToDev));
                                         }
                                     }
@@ -776,7 +763,7 @@ namespace UPyTool
                                     var spdStr = JsonConvert.SerializeObject(scriptHead) + "\0";//每个命令的json头要在最后面加一个'\0'
                                     if (talkLength < spdStr.Length + scriptBuf.Length)
                                     {
-                                        ushort fmLength = (ushort)(talkLength - (ushort)spdStr.Length);
+                                        ushort fmLength = (ushort)(talkLength - spdStr.Length);
                                         ushort fmsum = (ushort)((scriptBuf.Length + fmLength - 1) / fmLength);
                                         FmSum = fmsum;
                                         lisSendOrder.Add(new orderObject(BuildOrders.ToBuildDatasStart(fmsum), 3, orderStatus.osUnExcuted, orderType.Cmd));
@@ -785,17 +772,13 @@ namespace UPyTool
                                             byte[] FrameDataOne;
                                             if (i == fmsum - 1)
                                             {
-                                                var buffSpan = scriptBuf.AsSpan<byte>();
-                                                buffSpan = buffSpan.Slice(i * fmLength);
                                                 // Each part stays bytes, so a multi-byte character
                                                 // split across a part boundary reaches the device whole.
-                                                FrameDataOne = buffSpan.ToArray();
+                                                FrameDataOne = scriptBuf.AsSpan().Slice(i * fmLength).ToArray();
                                             }
                                             else
                                             {
-                                                var buffSpan = scriptBuf.AsSpan<byte>();
-                                                buffSpan = buffSpan.Slice(i * fmLength, fmLength);
-                                                FrameDataOne = buffSpan.ToArray();
+                                                FrameDataOne = scriptBuf.AsSpan().Slice(i * fmLength, fmLength).ToArray();
                                             }
                                             var fmscriptBuf = Encoding.UTF8.GetBytes(spdStr).Concat(FrameDataOne).ToArray();//构造超过长度的拆帧发送的命令
 

@@ -320,7 +320,7 @@ namespace UPyTool
                             // The device port comes from configuration, not the UI. A non-numeric
                             // value throws and is reported as a connection failure.
                             int port = Int32.Parse(DevPort);
-                            if (port < 1 || port > 65535)
+                            if (port < 1 || port > IPEndPoint.MaxPort)
                             {
                                 this.logger.Warning("设备端口号范围为1~65535，请重新填写！", "DefaultInformation", null);
                                 MessageBox.Show("设备端口号范围为1~65535，请重新填写！");
@@ -437,7 +437,6 @@ namespace UPyTool
                         orderSendNum = 0; index = 0;
                         Cmd.orderstatus = orderStatus.osWaitResult;
                         CommandSender.Instance.WriteBytes(Cmd.SendText);
-                        publicFun.byteToHexStr(Cmd.SendText);
                         break;
                     // A single failed order discards the whole queue, because later orders depend
                     // on the earlier ones succeeding.
