@@ -1,10 +1,7 @@
-using Common;
 using Common.Util;
 using CustomControl.Controls;
 using System;
 using System.Data;
-using System.Windows.Forms;
-using UPyTool.Models;
 
 namespace UPyTool
 {

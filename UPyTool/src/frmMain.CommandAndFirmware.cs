@@ -5,11 +5,9 @@ using System.Windows.Forms;
 using Common.Communication.SP;
 using CustomControl.Controls;
 using Newtonsoft.Json;
-using Serilog;
 using UPyTool.Models.InlayerProtocol;
 using UPyTool.Orders;
 using System.IO;
-using Common.Models;
 
 namespace UPyTool
 {

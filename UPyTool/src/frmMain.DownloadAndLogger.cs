@@ -1,16 +1,10 @@
 using CustomControl.Controls;
-using HslCommunication;
-using Serilog;
 using System;
 using System.Collections.Generic;
-using System.Data;
 using System.IO;
-using System.IO.Ports;
-using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using Common;
 using Common.Util;
 using Common.Events;
 using Common.Models;

@@ -1,5 +1,3 @@
-using Autofac;
-using Common.Abstracts;
 using Common.Util;
 using CustomControl.Controls;
 using Newtonsoft.Json;

@@ -1,13 +1,8 @@
-using Autofac;
-
-using Common.Abstracts;
 using Common.Communication.SP;
 using Common.Models;
 using Common.Util;
 
 using CustomControl.Controls;
-
-using Microsoft.CSharp.RuntimeBinder;
 
 using UPyTool.Models.InlayerProtocol;
 using UPyTool.Orders;
@@ -17,14 +12,10 @@ using Newtonsoft.Json.Linq;
 
 using System;
 using System.Buffers;
-using System.Buffers.Text;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Data;
 using System.IO;
 using System.Linq;
 using System.Text;
-using System.Windows.Forms;
 
 namespace UPyTool
 {

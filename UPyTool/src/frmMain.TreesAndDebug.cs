@@ -1,42 +1,19 @@
 using CustomControl.Controls;
 using System;
-using System.Buffers;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.ComponentModel;
-using System.Data;
 using System.IO;
 using System.IO.Ports;
 using System.Linq;
-using System.Net.Sockets;
-using System.Reflection.Emit;
-using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.RegularExpressions;
-using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using Autofac;
-using Autofac.Core;
-using Common;
 using Common.Util;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using UPyTool.Models;
 using UPyTool.Models.InlayerProtocol;
 using UPyTool.Orders;
-using Button = System.Windows.Forms.Button;
-using CheckBox = System.Windows.Forms.CheckBox;
-using ComboBox = System.Windows.Forms.ComboBox;
-using FolderBrowserDialog = System.Windows.Forms.FolderBrowserDialog;
-using Label = System.Windows.Forms.Label;
-using MenuItem = System.Windows.Forms.MenuItem;
-using MessageBox = System.Windows.Forms.MessageBox;
-using TextBox = System.Windows.Forms.TextBox;
-using Timer = System.Windows.Forms.Timer;
-using ToolStripItem = System.Windows.Forms.ToolStripItem;
-using TreeNode=System.Windows.Forms.TreeNode;
-using TreeView = System.Windows.Forms.TreeView;
 
 namespace UPyTool
 {

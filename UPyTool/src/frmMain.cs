@@ -1,7 +1,6 @@
 using Common.Abstracts;
 using Common.Abstracts.Configurations;
 using Common.Abstracts.Location;
-using Common.Communication;
 using Common.Communication.Net;
 using Common.Communication.SP;
 using Common.Util;
@@ -16,9 +15,7 @@ using System.Drawing;
 using System.IO;
 using System.IO.Ports;
 using System.Net;
-using System.Reflection;
 using System.Text;
-using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using UPyTool.Models;

@@ -2,7 +2,6 @@ using Common.Abstracts;
 using Common.Abstracts.Configurations;
 using Common.Abstracts.Location;
 using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

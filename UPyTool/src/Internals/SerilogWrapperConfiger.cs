@@ -1,7 +1,5 @@
 using Common.Abstracts;
 using Serilog;
-using Serilog.Core;
-using Serilog.Formatting.Json;
 using System;
 using System.IO;
 using System.Linq;
