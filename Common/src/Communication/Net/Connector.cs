@@ -98,7 +98,7 @@ namespace Common.Communication.Net
 
 
         //发送数据
-        public void Send(byte[] send, int bufIndex, int bugLength)
+        public void Send(byte[] send, int bufIndex, int bufLength)
         {
             // Sending to the broadcast address fails unless the socket is first allowed to
             // broadcast.
@@ -107,7 +107,7 @@ namespace Common.Communication.Net
                 socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, 1);
             }
             //发送数据
-            socket.SendTo(send, bufIndex, bugLength, SocketFlags.None, new IPEndPoint(ip, remoteport));
+            socket.SendTo(send, bufIndex, bufLength, SocketFlags.None, new IPEndPoint(ip, remoteport));
 
             // The whole array is logged, not just the sent range, so the log can show more bytes
             // than went out.

@@ -34,10 +34,10 @@ namespace Common.Communication.Net
 
         /// <summary>
         /// Sends and waits for the first reply of at least 3 bytes; each timeout resends, up to
-        /// repeatTimes attempts in total. Zero means one attempt, and a zero timeout waits with no
+        /// retryCount attempts in total. Zero means one attempt, and a zero timeout waits with no
         /// limit.
         /// </summary>
-        public async Task<byte[]> SendWaitRecv(byte[] buf, TimeSpan timeout, uint repeatTimes)
+        public async Task<byte[]> SendWaitRecv(byte[] buf, TimeSpan timeout, uint retryCount)
         {
             int times = 0;
             while (true)
@@ -62,9 +62,9 @@ namespace Common.Communication.Net
                 }
                 catch (TaskCanceledException ex)
                 {
-                    logger.Error($"{"SendWaitRecv"}  timeout {times}/{repeatTimes}! [{ByteArrayUtil.ToHexString(buf, 0, buf.Length)}]", ex, LOG_GROUP);
+                    logger.Error($"SendWaitRecv  timeout {times}/{retryCount}! [{ByteArrayUtil.ToHexString(buf, 0, buf.Length)}]", ex, LOG_GROUP);
 
-                    if (repeatTimes > 0 && times < repeatTimes)
+                    if (retryCount > 0 && times < retryCount)
                     {
                         continue;//retry send
                     }
