@@ -878,11 +878,11 @@ namespace UPyTool
                     // colon. This is how AfterSelect tells them apart from values.
                     if (item.Value.GetType() == typeof(JObject))
                     {
-                        nodes.Add(new TreeNode(item.Key.ToString(), addJobjectToTree((JObject)item.Value)));
+                        nodes.Add(new TreeNode(item.Key, addJobjectToTree((JObject)item.Value)));
                     }
                     else if (item.Value.GetType() == typeof(JArray))
                     {
-                        nodes.Add(new TreeNode(item.Key.ToString(), addJArrayToTree((JArray)item.Value)));
+                        nodes.Add(new TreeNode(item.Key, addJArrayToTree((JArray)item.Value)));
                     }
                     else if (item.Value.Type == JTokenType.String)
                     {
