@@ -340,11 +340,10 @@ namespace UPyTool
                         OnStatus("", "上下位机连接成功");
                         talkLength = ret.DataLength;
                         //需要下载到设备的文件逐个打包发送
-                        var path = pyFilePath;
-                        if (Directory.Exists(path))
+                        if (Directory.Exists(pyFilePath))
                         {
                             List<PyFileInfo> pApp = new List<PyFileInfo>();
-                            pApp = publicFun.GetAllSubFiles(path, pApp);
+                            pApp = publicFun.GetAllSubFiles(pyFilePath, pApp);
                             foreach (PyFileInfo file in pApp)
                             {
                                 // Files are matched by name only, so files with the same name in

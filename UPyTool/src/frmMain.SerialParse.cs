@@ -362,14 +362,13 @@ namespace UPyTool
 
                                     // If the folder is missing, the method returns without
                                     // touching the order's status.
-                                    var PyTargetFilePath = pyFilePath;
-                                    if (!Directory.Exists(PyTargetFilePath))
+                                    if (!Directory.Exists(pyFilePath))
                                     {
                                         return;
                                     }
 
                                     var lisPyFile = new List<PyFileInfo>();
-                                    lisPyFile = publicFun.GetAllSubFiles(PyTargetFilePath, lisPyFile);
+                                    lisPyFile = publicFun.GetAllSubFiles(pyFilePath, lisPyFile);
                                     this.lisStrCheckedPyName = new List<string>();
                                     // Fills lisStrCheckedPyName from the checked tree nodes. It
                                     // must run before the file loop, which only sends files whose
